@@ -184,7 +184,7 @@ internal static class Acceptance
 
     private sealed class TestGameStore(string path) : IGameStore
     {
-        public (bool Exists, int? Value) Read() { using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path) ?? throw new IOException("Test anahtarı yok."); return key.GetValue("Game") is int value ? (true, value) : (false, null); }
+        public (bool, int?) Read() { using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path) ?? throw new IOException("Test anahtarı yok."); return key.GetValue("Game") is int value ? (true, value) : (false, null); }
         public void Write(int value) { using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, true) ?? throw new IOException("Test anahtarı yok."); key.SetValue("Game", value, Microsoft.Win32.RegistryValueKind.DWord); }
         public void Remove() { using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, true) ?? throw new IOException("Test anahtarı yok."); key.DeleteValue("Game", false); }
     }

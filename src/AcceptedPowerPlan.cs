@@ -18,7 +18,7 @@ internal static class AcceptedPowerPlan
     /// when the active plan is exactly Previous.
     /// </summary>
     internal static bool Eligible(OptimizationMode mode, int build, string power, string active) =>
-        (mode is OptimizationMode.Recommended or OptimizationMode.Custom) && build >= 22000 && power == "Ac" && Guid.TryParse(active, out Guid a) && a == Previous;
+        (mode is OptimizationMode.General or OptimizationMode.Custom) && build >= 22000 && power == "Ac" && Guid.TryParse(active, out Guid a) && a == Previous;
 
     internal static bool OnAc => SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Online;
 

@@ -32,7 +32,7 @@ internal static class Engine
   foreach(Process process in Process.GetProcesses()) try{if(names.Contains(process.ProcessName))return true;}catch{}finally{process.Dispose();}
   return false;
  }
- internal static (bool exists,int? value) ReadGameMode()
+ internal static (bool Admin,int? Value) ReadGameMode()
  {
   using RegistryKey? key=Registry.CurrentUser.OpenSubKey(GameKey,false);
   // A missing key or value is reported as absent rather than as an error. A non-DWORD type throws,

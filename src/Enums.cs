@@ -22,7 +22,9 @@ internal enum GpuStage
     Restored,
     Unsupported,
     NotTested,
-    Failed
+    Failed,
+    TooNew,
+    Blocked
 }
 
 internal enum MeasurementVerdict
@@ -83,5 +85,6 @@ internal enum SetupState
     Removed,
     PermissionDenied,
     RemovedUnverified,
-    StillRunning
+    StillRunning,
+    ManualSourceNeeded
 }

@@ -38,7 +38,7 @@ internal sealed record MeasurementResult(MeasurementVerdict Verdict, string? Err
     double Difference, double Spread, int[]? Counts = null)
 {
     /// <summary>
-    /// Every verdict other than Failed counts as a result.
+    /// Every verdict other than NotEnoughRuns counts as a result.
     /// </summary>
-    internal bool HasResult => Verdict != MeasurementVerdict.Failed;
+    internal bool HasResult => Verdict != MeasurementVerdict.NotEnoughRuns;
 }

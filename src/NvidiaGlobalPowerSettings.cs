@@ -380,8 +380,8 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
             original.AllSettingsSha256 + "|" + staged.AllSettingsSha256 + "|" + original.SettingCount + ":" + original.EnumeratedSettings;
         var before = original.State with { Context = counterfactual };
         var after = staged.State with { Context = counterfactual };
-        return new([new("NVIDIA", Target, Setting, string.Join(" + ", hardware.Select(item => item.Identity)),
-            hardware[0].Subsystem!, before, after)],
+        return new([new("NVIDIA", Target, Setting, string.Join(" + ", hardware.Select(item => item.Caption)),
+            hardware[0].Driver, before, after)],
             ["Current global power scope only; temporarily changes 1/5 then restores original. No game or FPS test. / Yalnız etkin genel güç tercihi; geçici 1/5 değişimi ve orijinale dönüş. Oyun/FPS testi yok."], true);
     }
 

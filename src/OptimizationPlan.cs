@@ -20,7 +20,7 @@ internal static class OptimizationPlan
     /// Safe mode recommends every startup candidate. Other modes recommend only Edge auto-launch
     /// entries; the rest are listed but start unticked.
     /// </summary>
-    internal static bool DefaultStartup(OptimizationMode mode, string name) => mode == OptimizationMode.Safe || name.StartsWith("MicrosoftEdgeAutoLaunch_", StringComparison.OrdinalIgnoreCase);
+    internal static bool DefaultStartup(OptimizationMode mode, string name) => mode == OptimizationMode.General || name.StartsWith("MicrosoftEdgeAutoLaunch_", StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Age threshold passed to the cleanup store: 14 days in Gaming, 7 in every other mode.
     /// </summary>

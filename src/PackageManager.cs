@@ -19,13 +19,13 @@ internal interface IPackageManager
 
     /// <summary>Full protected ARP info for ledger-grouped entries (names + uninstall
     /// command per entry) — the persistent grouping signal. Production only.</summary>
-    IReadOnlyList<ArpRecord> ArpRecords() => throw new InvalidOperationException("ARP kayıtları desteklenmiyor");
+    IReadOnlyList<ArpRecord> ArpRecords();
 
     /// <summary>True while a queued/running elevated winget uninstall holds the global lock.</summary>
-    bool UninstallStillRunning => false;
-    bool UninstallStateUnknown => false;
+    bool UninstallStillRunning { get; }
+    bool UninstallStateUnknown { get; }
     /// <summary>Resets the uninstall lock; false when not supported.</summary>
-    bool ResetUninstallLock() => false;
+    bool ResetUninstallLock();
 }
 
 // Signed install-ownership ledger (V48). HMAC-SHA256 over id+key+utc under a per-user
@@ -120,7 +120,7 @@ internal sealed class InstallLedger
     {
         var all = Load(out _);
         var key = Key(create: false);
-        return new HashSet<string>(all.Where(e => Valid(key, e)).Select(e => e.Id), StringComparer.OrdinalIgnoreCase);
+        return new ReadOnlyHashSet<string>(all.Where(e => Valid(key, e)).Select(e => e.Id), StringComparer.OrdinalIgnoreCase);
     }
 
     // True when the ledger holds entries we cannot trust as grouping signals — OR cannot be

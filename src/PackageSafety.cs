@@ -81,7 +81,7 @@ internal static class PendingRecovery {
         File.Move(file,file+".reviewed-"+Guid.NewGuid().ToString("N"));
         return "Önceki değer yerinde; yedek korunarak arşivlendi.";
     }
-    internal static string ReviewGame(IGameStore store,string path,string machine,string sid,bool archive){
+    internal static string ReviewGame(IGameStore store,string path,string machine,string sid,bool archive=true){
         if(!File.Exists(path))return "Game Mode: hazırlık yedeği yok.";
         var backup=JsonSerializer.Deserialize<GameBackup>(File.ReadAllText(path))??throw new InvalidDataException("Game Mode yedeği boş.");
         // The machine, user and exact applied and previous values must all match; otherwise the
@@ -96,7 +96,7 @@ internal static class PendingRecovery {
         return backup.State=="Applied"?"Game Mode: uygulanmış yedek; normal Geri Al kullanılabilir."
             :"Game Mode: eski/belirsiz biçim; yedek korundu.";
     }
-    internal static string ReviewStartup(IStartupStore store,string path,string folder,string machine,string sid,bool archive){
+    internal static string ReviewStartup(IStartupStore store,string path,string folder,string machine,string sid,bool archive=true){
         // There is no existence check here. Files come from enumeration, and a missing file throws
         // to the caller's catch.
         var backup=JsonSerializer.Deserialize<StartupBackup>(File.ReadAllText(path))??throw new InvalidDataException("Başlangıç yedeği boş.");
@@ -112,7 +112,7 @@ internal static class PendingRecovery {
             ? "Başlangıç "+backup.Entry.Name+": uygulanmış yedek; normal Geri Al kullanılabilir."
             : "Başlangıç: durum belirsiz; yedek korundu.";
     }
-    internal static string ReviewPower(Func<Guid> read,string path,string machine,string sid,bool archive){
+    internal static string ReviewPower(Func<Guid> read,string path,string machine,string sid,bool archive=true){
         if(!File.Exists(path))return "Güç planı: hazırlık yedeği yok.";
         var backup=JsonSerializer.Deserialize<PowerPlan.PowerBackup>(File.ReadAllText(path))??throw new InvalidDataException("Güç planı yedeği boş.");
         // Only backups for this one fixed applied plan with a non-empty previous plan qualify.

@@ -1,4 +1,3 @@
-using PCOptimizer.Services;
 
 namespace PCOptimizer;
 

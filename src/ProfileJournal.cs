@@ -87,7 +87,7 @@ internal static class ProfileJournal
             if (record is null || record.State is not ("Prepared" or "NeedsReview" or "RollbackFailed")) continue;
             // Only GameMode and allowed Startup entries can be re-read; [8..] drops the
             // 8-character "Startup/" prefix. Anything else stays NeedsReview.
-            string? current = record.Feature == "GameMode" ? JsonSerializer.Serialize(Engine.ReadGameMode().raw)
+            string? current = record.Feature == "GameMode" ? JsonSerializer.Serialize(Engine.ReadGameMode().Value)
                 : record.Feature.StartsWith("Startup/", StringComparison.Ordinal) && StartupManager.AllowedName(record.Feature[8..]) ? JsonSerializer.Serialize(new RegistryStartupStore().Read(record.Feature[8..]))
                 : null;
             if (current is not null && current == record.Before)

@@ -193,6 +193,12 @@ internal static class Program
             catch (Exception ex) { File.WriteAllText(args[3], "FAIL: " + ex); return 1; }
         }
 
+        if (args.Length == 1 && args[0] == "--classic-ui")
+        {
+            ApplicationConfiguration.Initialize();
+            Application.Run(new ProForm());
+            return 0;
+        }
         if (args.Length == 2 && args[0] == "--ui-smoke")
         {
             try
@@ -218,8 +224,8 @@ internal static class Program
             catch (Exception ex) { File.WriteAllText(args[1], ex.GetType().Name); return 1; }
         }
         if (args.Length == 2 && args[0] == "--ui-redesign-test") return PCOptimizer.Presentation.UiRedesignTests.Run(args[1]);
-        if (args.Length == 2 && args[0] == "--ui-shader-fixture") return PCOptimizer.Presentation.UiRedesignTests.Run(args[1], shader: true);
-        if (args.Length == 2 && args[0] == "--ui-free-fixture") return PCOptimizer.Presentation.UiRedesignTests.Run(args[1], free: true);
+        if (args.Length == 2 && args[0] == "--ui-shader-fixture") return PCOptimizer.Presentation.UiRedesignTests.Run(args[1], shaderOnly: true);
+        if (args.Length == 2 && args[0] == "--ui-free-fixture") return PCOptimizer.Presentation.UiRedesignTests.Run(args[1], freeOnly: true);
         // Any argument list that matches no branch, including a known command with the wrong
         // argument count, opens the main UI.
         return PCOptimizer.Presentation.ModernUi.Run();

@@ -5,7 +5,7 @@ using System.Management;
 namespace PCOptimizer;
 
 
-internal record PlanRun(string Mode, PlanProof[] Proofs, bool Cancelled, bool Critical, string[]? Notes = null, string[]? Info = null)
+internal record PlanRun(string Mode, PlanProof[] Proofs, bool Cancelled = false, bool Critical = false, string[]? Notes = null, string[]? Info = null)
 {
     internal int RollbackFailedCount => Proofs.Count(x => x.State == "RollbackFailed");
     internal string Summary()

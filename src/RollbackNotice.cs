@@ -56,7 +56,7 @@ internal static class RollbackNotice
     private static string Text(string key)
     {
         var entry = UiCatalog.Entries[key];
-        return Words.Tr ? entry.tr : entry.en;
+        return Words.Tr ? entry.Tr : entry.En;
     }
 
     /// <summary>

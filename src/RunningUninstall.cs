@@ -156,4 +156,6 @@ internal static partial class RunningUninstall
             }
         }
     }
+
+    private static LockState FileState() => throw new NotImplementedException();
 }

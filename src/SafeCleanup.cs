@@ -138,7 +138,7 @@ internal static class SafeCleanup
     /// The context and fixture exits report every item skipped with one shared issue and open no
     /// file.
     /// </summary>
-    internal static CleanResult Execute(string root, IReadOnlyCollection<CleanItem> list, DateTime nowUtc, CancellationToken token, int minimumDays = 7)
+    internal static CleanResult Execute(string root, IReadOnlyCollection<CleanItem> list, DateTime nowUtc, CancellationToken token = default, int minimumDays = 7)
     {
         UserAgreement.RequireAccepted();
         var execution = CleanupExecutionContext.Check();

@@ -243,7 +243,7 @@ internal static partial class ShaderCache
 
     /// <summary>
     /// This is a mutable static, so changing it changes the cap for every later Scan and
-    /// ResultSignature.
+    /// Read.
     /// </summary>
     internal static int MaxScannedFiles = 200_000;
 
@@ -318,9 +318,9 @@ internal static partial class ShaderCache
             "Önbellek yeniden üretilen veridir: klasörün içindeki tüm dosyalar YEDEKSİZ silinir, geri alınamaz. Kilitli dosyalar atlanır; oyun/Steam açıkken çalışmaz. Klasörün kendisi kalır.",
             "The cache is rebuildable data: ALL files inside the folder are deleted WITHOUT a backup and cannot be undone. Locked files are skipped; it does not run while a game or Steam is open. The folder itself stays.",
             false, Kind,
-            JsonSerializer.Serialize(group), BaselineSignature: $"files={group.FoundFiles};bytes={group.FoundBytes}",
-            CompletedMarker: "cleared",
-            ResultSignature: () =>
+            JsonSerializer.Serialize(group), Before: $"files={group.FoundFiles};bytes={group.FoundBytes}",
+            Desired: "cleared",
+            Read: () =>
             {
                 // "cleared" needs a successful non-partial apply and a re-measure that finds no
                 // files apart from the ones the delete reported as skipped. A skipped locked file
@@ -331,7 +331,7 @@ internal static partial class ShaderCache
                 // any apply, the live totals are reported bare.
                 return (applied && partial ? "partial;" : "") + $"files={count};bytes={bytes}";
             },
-            ApplyHook: () =>
+            Apply: () =>
             {
                 var running = userRunning ?? UserOfCacheRunning;
                 // The check runs at apply time, not only at scan time, because a game may start
@@ -341,7 +341,7 @@ internal static partial class ShaderCache
                 // A run where nothing real could be removed is not a success to book as zero.
                 if (r.Removed == 0)
                     throw new PlanSkippedException(r.FirstIssue ?? new CleanupIssue("IO_FAILURE", "ShaderApply"));
-                // These fields are captured by the ResultSignature closure of this same action, so
+                // These fields are captured by the Read closure of this same action, so
                 // they must be set before applied becomes true.
                 skipped = new HashSet<string>(r.Skipped, StringComparer.OrdinalIgnoreCase);  // the verifier needs the skipped set
                 partial = r.Other > 0;
@@ -392,4 +392,6 @@ internal static partial class ShaderCache
         return new ShaderDeleteResult(0, 0L, code == "SHADER_CACHE_IN_USE" ? 1 : 0, 0,
             Array.Empty<string>(), new CleanupIssue(code, stage, error));
     }
+
+    internal static ShaderDeleteResult DeleteWithoutBackup(string baseFolder, ShaderRoots? roots) => throw new NotImplementedException();
 }

@@ -324,4 +324,4 @@ internal record PhysicalGpuPlan(
 internal record PhysicalProbe(
     PhysicalGpuPlan[] Plans,
     string[] Notes,
-    bool HostEligible);
+    bool HostEligible = false);

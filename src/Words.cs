@@ -35,4 +35,8 @@ internal static class Words
         return resource is null ? [] : JsonSerializer.Deserialize<Dictionary<string, string[]>>(resource) ?? [];
     }
     private static readonly Dictionary<string, string[]> Catalog = Load();
+    /// <summary>
+    /// Every caller passes both texts inline; the current language picks one at each call.
+    /// </summary>
+    internal static string T(string tr, string en) => Tr ? tr : en;
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using PCOptimizer.Core;
 
 namespace PCOptimizer.Presentation;
 

@@ -11,7 +11,7 @@ internal sealed record NvidiaReviewDecision(uint SettingId, string TitleKey,
     internal bool CanApply => false;
     internal string Current(UiCatalog t) => Observation is
     {
-        Stage: GpuStage.Active,
+        Stage: GpuStage.Read,
         Nvidia: { ReadStatus: NvidiaSettingReadStatus.Read, Location: >= 0 and <= 3 } info
     } && uint.TryParse(Observation.Value, NumberStyles.None, CultureInfo.InvariantCulture, out uint value)
         ? NvidiaReview.Value(SettingId, value, t) + " · " + t[info.ExplicitOverride ? "NvExplicit" : "NvInherited"]
@@ -66,7 +66,7 @@ internal static class NvidiaReview
             GpuFeature[] matches = selected.Where(x => x.Nvidia?.Id == id).ToArray();
             // Zero or duplicate matches for an id count as unreadable.
             GpuFeature result = matches.Length == 1 ? matches[0] : null;
-            if (result is { Stage: GpuStage.Active, Nvidia: { ReadStatus: NvidiaSettingReadStatus.Read, Location: >= 0 and <= 3 } info }
+            if (result is { Stage: GpuStage.Read, Nvidia: { ReadStatus: NvidiaSettingReadStatus.Read, Location: >= 0 and <= 3 } info }
                 && uint.TryParse(result.Value, NumberStyles.None, CultureInfo.InvariantCulture, out uint value))
             {
                 string target = "NvKeep", status = "Observed", reason = "NvKeepReason";

@@ -1,13 +1,11 @@
 using System.Text.Json;
-using PCOptimizer.Core;
-using PCOptimizer.Core.Nvidia;
 
 namespace PCOptimizer.Presentation;
 
 internal static class OptimizationPlanBuilder
 {
     internal record BuildResult(IReadOnlyList<PlanAction> Actions, int RawCandidates, int Excluded,
-        long CandidateBytes, string? Root, (bool, int?) GameMode, bool WorkloadRunning, string PlanHash,
+        long CandidateBytes, string? Root, (bool GameMode, int? Afterburner) GameMode, bool WorkloadRunning, string PlanHash,
         IReadOnlyList<CleanupDecision>? CleanupDecisions = null, CleanupIssue? ScanIssue = null,
         int OwnedSettings = 0, IReadOnlyList<ReadIssue>? Issues = null,
         IReadOnlyList<PerfRow>? PerformanceRows = null,
@@ -74,7 +72,7 @@ internal static class OptimizationPlanBuilder
         }
         if (!cleanupOnly && CleanupExecutionContext.Check() is null)
         {
-            NativePowerModeStore modeStore = new(writable: false);
+            NativePowerModeStore modeStore = new(false);
             PowerModeDecision host = WindowsPowerMode.Analyze(mode, modeStore);
             if (host.Status == "APPLICABLE") actions.Insert(0, WindowsPowerMode.ActionFor(host, modeStore));
             var acceptedPlan = AcceptedPowerPlan.Preview(mode, device.PowerCode, device.PowerPlan);
@@ -82,7 +80,7 @@ internal static class OptimizationPlanBuilder
             if (mode == OptimizationMode.Gaming && !PackageSafety.Restricted)
             {
                 Collect(() => GamingSettings.NvidiaPower(mode, device.PowerCode == "Ac",
-                    new NativeNvidiaPowerStore(writable: false)));
+                    new NativeNvidiaPowerStore(false)));
                 // Requires more than one adapter across the three vendor IDs. For example, one
                 // under VEN_10DE and one under VEN_8086 gives 2.
                 bool networkGamingAvailable = findGames && GamingAcceptance.GpuPreference
@@ -97,7 +95,7 @@ internal static class OptimizationPlanBuilder
                 if (networkGamingAvailable)
                     foreach (GameChoice game in games!)
                         Collect(() => GamingSettings.GpuPreference(mode, game.Path, game.Name,
-                            new NativeGpuPreferenceStore(game.Path, writable: false)));
+                            new NativeGpuPreferenceStore(game.Path, false)));
                 if (nvidiaGameProfilesAvailable)
                     foreach (GameChoice game in games!)
                         Collect(() =>
@@ -109,7 +107,7 @@ internal static class OptimizationPlanBuilder
                                 274197361u, 1u,
                                 NvidiaPerGame.Native);
                         });
-                Collect(() => GamingSettings.GameMode(mode, new NativeGameModeStore(writable: false)));
+                Collect(() => GamingSettings.GameMode(mode, new NativeGameModeStore(false)));
             }
             // If legacy backups exist, no startup actions are offered. Otherwise, only entries
             // without an existing backup file are offered.

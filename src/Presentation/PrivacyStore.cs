@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PCOptimizer.Contracts;
 namespace PCOptimizer.Presentation;
 internal static class PrivacyStore {
 	/// <summary>

@@ -68,11 +68,11 @@ internal sealed class CapabilityRow(UiCatalog t, GpuFeature raw) : Notify
         {
             // NumberStyles.None accepts only bare digits, so "5" parses but " 5", "-1" or "1,000"
             // fall through to the generic labels below.
-            if (raw.Stage == GpuStage.Present && raw.Nvidia is { } setting
+            if (raw.Stage == GpuStage.Read && raw.Nvidia is { } setting
                 && uint.TryParse(raw.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var value))
                 return NvidiaReview.Value(setting.Id, value, t);
 
-            if (raw.Stage != GpuStage.Present) return "—";
+            if (raw.Stage != GpuStage.Read) return "—";
             // Values not listed here show the ReadOnly label rather than the raw text.
             return raw.Value switch
             {
@@ -90,7 +90,7 @@ internal sealed class CapabilityRow(UiCatalog t, GpuFeature raw) : Notify
     /// NoDevice is a subset of Unsupported, so it must be tested first. Any stage that is not
     /// Present, Unsupported or Failed reads as Unverified.
     /// </summary>
-    public string Support => t[raw.Stage == GpuStage.Present ? "ReadOnly"
+    public string Support => t[raw.Stage == GpuStage.Read ? "ReadOnly"
         : NoDevice ? "GpuNotDetected" : raw.Stage == GpuStage.Unsupported ? "NotSupported" : ReadFailed ? "GpuNotRead" : "Unverified"];
     public string Write => t["Locked"];
     public string Risk => t["Untouched"];

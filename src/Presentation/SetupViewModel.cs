@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.IO;
-using PCOptimizer.Catalog;
 
 namespace PCOptimizer.Presentation;
 
@@ -201,7 +200,7 @@ internal sealed class SetupViewModel : Notify
                             p.Detectable && SetupCatalog.WingetIds(p).Contains(id, StringComparer.OrdinalIgnoreCase));
                         // An id the catalog cannot map to a detectable package is never removed
                         // from the ledger.
-                        if (package is not null && SoftwareSetup.CheckRemoval(package, ledger.ArpFor(id), installed, arp) == RemovalCheck.Verified)
+                        if (package is not null && SoftwareSetup.CheckRemoval(package, ledger.ArpFor(id), installed, arp) == SoftwareSetup.RemovalCheck.Gone)
                             gone.Add(id); // both signals confirm removal: only then does this entry leave
                     }
                 if (gone.Count > 0) ledger.Remove(gone);
@@ -543,8 +542,11 @@ internal sealed class SetupViewModel : Notify
         public IReadOnlySet<string> InstalledIds(CancellationToken token) => throw new InvalidOperationException("fixture");
         public Task<int> InstallAsync(string wingetId, CancellationToken token) => throw new InvalidOperationException("TEST MUST NOT INSTALL");
         public Task<int> UninstallAsync(string wingetId, CancellationToken token) => throw new InvalidOperationException("TEST MUST NOT UNINSTALL");
-        public IReadOnlyList<(string DisplayName, string Publisher)> ArpEntries() => throw new InvalidOperationException("fixture");
+        public IReadOnlyList<(string SubKey, string Name)> ArpEntries() => throw new InvalidOperationException("fixture");
         public IReadOnlyList<ArpRecord> ArpRecords() => throw new InvalidOperationException("fixture");
+        public bool UninstallStillRunning => false;
+        public bool UninstallStateUnknown => false;
+        public bool ResetUninstallLock() => false;
     }
 
     private sealed class EmptyDriverSource : IDriverSource

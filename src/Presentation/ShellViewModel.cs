@@ -42,6 +42,8 @@ internal sealed class ShellViewModel : Notify
     internal Action<string, string>? ShowText;
     private bool nvRecoveryFailed;
     public UiCatalog T { get; }
+
+    internal ShellViewModel(bool testMode = false, bool simulatedPackage = false) => throw new NotImplementedException();
     public ObservableCollection<NavRow> Navigation { get; } = new();
     public ObservableCollection<ActionRow> Actions { get; } = new();
 
@@ -539,8 +541,8 @@ internal sealed class ShellViewModel : Notify
     public bool HistoryEmpty => HistoryRows.Count == 0 && FileHistory.Count == 0;
     public bool TestsEmpty => TestHistory.Count == 0;
     public string ExeHash => exeHash!;
-    public string AppVersion => AppInfo.Version;
-    public string VersionLabel => T.Get("VersionLabel", AppInfo.Version);
+    public string AppVersion => UserAgreement.CurrentAppVersion;
+    public string VersionLabel => T.Get("VersionLabel", UserAgreement.CurrentAppVersion);
     public string SupportContact => "support@vendor.example";
     public string SupportContactText => T.Get("SupportContactBody", "support@vendor.example");
     public string HomeSetupBody => T[RiskyFeatures.Enabled ? "HomeSetupBodyDrivers" : "HomeSetupBody"];
@@ -552,7 +554,7 @@ internal sealed class ShellViewModel : Notify
 
     public bool CanSaveCard => measurement.Evaluate().HasResult;
 
-    internal MeasurementCard.CardModel? BuildCard()
+    internal CardModel? BuildCard()
     {
         // This picks the first device name that is neither blank nor "None". It may still be
         // "Unknown".

@@ -18,6 +18,17 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
+using ListBox = System.Windows.Controls.ListBox;
+using Application = System.Windows.Application;
+using Button = System.Windows.Controls.Button;
+using CheckBox = System.Windows.Controls.CheckBox;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using DataGrid = System.Windows.Controls.DataGrid;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using MenuItem = System.Windows.Controls.MenuItem;
+using RadioButton = System.Windows.Controls.RadioButton;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace PCOptimizer.Presentation;
 
@@ -125,7 +136,7 @@ internal static class UiRedesignTests
         var unmeasuredSelection = vm.MeasurementValidRuns(true);
         vm.AddMeasurement(true, stats, "H-UI2");
         vm.SelectedGame = new(2, "B", "/games/b.exe");
-        t("05B_MEASUREMENT_DUPLICATE_AND_GAME_RESET", firstMeasurement == AddOutcome.Recorded && duplicateMeasurement == AddOutcome.Duplicate && oneValidRun == 1 && unmeasuredSelection == 0 && vm.MeasurementValidRuns(true) == 0 && vm.BeforeFrames == vm.T["NoFrames"]);
+        t("05B_MEASUREMENT_DUPLICATE_AND_GAME_RESET", firstMeasurement == AddOutcome.Added && duplicateMeasurement == AddOutcome.Duplicate && oneValidRun == 1 && unmeasuredSelection == 0 && vm.MeasurementValidRuns(true) == 0 && vm.BeforeFrames == vm.T["NoFrames"]);
         t("DASHBOARD_NO_ANALYSIS_NOT_IDEAL", vm.SafeRecommendations == vm.T["NoAnalysis"] && vm.SuitableSettings == vm.T["NoAnalysis"]);
         // Only the GUID-form value is accepted; a display name, a different GUID and null must all
         // be rejected.
@@ -644,7 +655,7 @@ internal static class UiRedesignTests
         // Unknown, and every other pack starts as Missing before the overrides below.
         var fixture = SetupCatalog.All.ToDictionary(p => p.Key,
             p => p.GpuPci != null ? SetupState.NotForThisPc
-               : p.Category == PackCategory.DirectX && p.Key == "DirectX" ? SetupState.Unknown
+               : p.Category == SetupCategory.Runtime && p.Key == "DirectX" ? SetupState.Unknown
                : SetupState.Missing);
         fixture["Steam"] = SetupState.Installed; fixture["SevenZip"] = SetupState.Installed;
         fixture["NvidiaApp"] = SetupState.NotForThisPc;

@@ -1,0 +1,6 @@
+namespace PCOptimizer;
+
+internal static class DiskMaintenance
+{
+    internal static string AnalyzeSystemVolume() => throw new NotImplementedException();
+}

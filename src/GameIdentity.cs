@@ -1,0 +1,6 @@
+namespace PCOptimizer;
+
+internal static class GameIdentity
+{
+    internal static string Capture(string game) => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace PCOptimizer;
+
+internal static class Hardware
+{
+    internal static string Describe() => throw new NotImplementedException();
+}
