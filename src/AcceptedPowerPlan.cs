@@ -14,7 +14,7 @@ internal static class AcceptedPowerPlan
     private static extern uint PowerReadFriendlyName(nint root, ref Guid scheme, nint subgroup, nint setting, nint buffer, ref uint length);
 
     /// <summary>
-    /// Eligible only in Recommended or Custom mode, on build 22000 or later, on AC power, and only
+    /// Eligible only in General or Custom mode, on build 22000 or later, on AC power, and only
     /// when the active plan is exactly Previous.
     /// </summary>
     internal static bool Eligible(OptimizationMode mode, int build, string power, string active) =>

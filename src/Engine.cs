@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace PCOptimizer;
 internal static class Engine
 {
- const string GameKey=@"Software\Microsoft\GameBar";
+ internal const string GameKey=@"Software\Microsoft\GameBar";
  internal static readonly string Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),PackageSafety.Restricted?@"PCOptimizerPro.MSIX.Development\LegacyRecords":"PC-Optimizer-TR-Final");
  internal static readonly string BackupFile=Path.Combine(Root,"gamemode-backup.json");
  static readonly HashSet<string> GameProcesses=new(StringComparer.OrdinalIgnoreCase){"VALORANT-Win64-Shipping","cs2","csgos2","TslGame","TslGame_BE","FortniteClient-Win64-Shipping","r5apex","RainbowSix","League of Legends","Overwatch","eldenring","GTA5"};

@@ -11,7 +11,7 @@ internal static class GameModeManager
     /// place, so a crash never leaves a half-written backup at path. If the write or move fails,
     /// the finally block deletes the leftover temp file.
     /// </summary>
-    private static void Save(string path, GameBackup backup, bool overwrite)
+    internal static void Save<T>(string path, T backup, bool overwrite)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -73,4 +73,21 @@ public sealed class CommandLineTests : IDisposable
         Assert.False(policy.RootElement.GetProperty("Restricted").GetBoolean());
         Assert.Equal(JsonValueKind.Null, policy.RootElement.GetProperty("Identity").ValueKind);
     }
+
+    [Fact]
+    public void InventoryReportsMemoryAndCpuWithTheWmiFallback()
+    {
+        var output = cli.PathOf("inventory.txt");
+        Assert.Equal(0, cli.Run("--inventory", output));
+        var text = File.ReadAllText(output);
+        Assert.Matches(@"RAM: [1-9][0-9.]* GB, boş: [0-9.]+ GB", text);
+        Assert.Matches(@"CPU kullanımı \(500 ms sistem örneği\): [0-9.]+%", text);
+        Assert.Contains("İşlemci: (WMI erişimi yok)", text);
+    }
+
+    [Fact]
+    public void AcceptanceTestNeedsTheAgreement()
+    {
+        Assert.Equal(14, cli.Run("--acceptance-test", cli.PathOf("acceptance.txt")));
+    }
 }
