@@ -529,7 +529,7 @@ internal sealed class ReversibleCleanup
             }))
             : "";
     }
-    private static string Final(SafeFileHandle h)
+    internal static string Final(SafeFileHandle h)
     {
         var b = new StringBuilder(32_768);
         uint n = SafeCleanup.GetFinalPathNameByHandle(h, b, (uint)b.Capacity, 0);

@@ -393,5 +393,52 @@ internal static partial class ShaderCache
             Array.Empty<string>(), new CleanupIssue(code, stage, error));
     }
 
-    internal static ShaderDeleteResult DeleteWithoutBackup(string baseFolder, ShaderRoots? roots) => throw new NotImplementedException();
+    /// <summary>Deletes every file under a verified shader-cache folder, without a backup; the folders stay.
+    /// The target is proved again first. Each file is opened unshared without following links; a file in use
+    /// is skipped and listed, any other failure is counted, and a file is deleted by disposition only when it
+    /// has one name and its real path is still inside the folder.</summary>
+    internal static ShaderDeleteResult DeleteWithoutBackup(string baseFolder, ShaderRoots? roots)
+    {
+        string full;
+        try
+        {
+            if (!LocalPathPolicy.TryFixedLocal(baseFolder, out full) || !IsShaderTargetPath(full, roots)) return NeutralSkip("ROOT_UNSAFE", "ShaderTarget");
+            SafeCleanup.ValidateRoot(full);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { return NeutralSkip("ROOT_UNSAFE", "ShaderRoot"); }
+        int removed = 0, inUse = 0, other = 0;
+        long bytes = 0;
+        var skipped = new List<string>();
+        CleanupIssue? first = null;
+        void Fail(CleanupIssue issue) { other++; first ??= issue; }
+        foreach (var (_, file) in Files(full, MaxScannedFiles))
+        {
+            var path = file.FullName;
+            try
+            {
+                // DELETE | FILE_READ_ATTRIBUTES | SYNCHRONIZE, no sharing, OPEN_EXISTING,
+                // FILE_FLAG_OPEN_REPARSE_POINT.
+                int? injected = OpenFailure?.Invoke(path);
+                using var handle = injected is null ? SafeCleanup.CreateFile(path, 0x00110080u, 0, 0, 3, 0x00200000u, 0) : null;
+                if (handle is null || handle.IsInvalid)
+                {
+                    int error = injected ?? Marshal.GetLastWin32Error();
+                    if (error is 32 or 33) { inUse++; skipped.Add(path); first ??= new CleanupIssue("SHADER_CACHE_IN_USE", "ShaderOpen", error); }
+                    else Fail(CleanupDiagnostics.Native("ShaderOpen", error));
+                    continue;
+                }
+                if (!SafeCleanup.GetFileInformationByHandle(handle, out var info)) { Fail(CleanupDiagnostics.Native("ShaderInformation", Marshal.GetLastWin32Error())); continue; }
+                if (info.Links != 1 || (info.Attributes & 0x415) != 0) { Fail(new CleanupIssue("UNSAFE_LINK", "ShaderLinks")); continue; }
+                if (!Inside(full, ReversibleCleanup.Final(handle))) { Fail(new CleanupIssue("PATH_CHANGED", "ShaderFinalPath")); continue; }
+                OpenedHook?.Invoke(path);
+                if (MarkFailure?.Invoke(path) == true) { Fail(new CleanupIssue("DELETE_REJECTED", "ShaderDelete")); continue; }
+                SafeCleanup.DeleteOpened(handle);
+                removed++;
+                bytes += ((long)info.SizeHigh << 32) | info.SizeLow;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+            { Fail(CleanupDiagnostics.FromException("ShaderDelete", ex, "DELETE_REJECTED")); }
+        }
+        return new ShaderDeleteResult(removed, bytes, inUse, other, skipped, first);
+    }
 }
