@@ -9,21 +9,21 @@ internal sealed class AmdAdapter:IGpuAdapter{public string Vendor=>"AMD";
  /// Exported entry points are Cdecl. The interface-method delegates below are StdCall and take the
  /// object pointer first.
  /// </summary>
- [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate int Version(out ulong version);
- [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate int Init(ulong version,out IntPtr system);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int GetObject(IntPtr self,out IntPtr value);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate uint Size(IntPtr self);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int At(IntPtr self,uint index,out IntPtr value);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int TypeValue(IntPtr self,out int value);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int Feature(IntPtr self,IntPtr gpu,out IntPtr value);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int Flag(IntPtr self,out byte value);
- [UnmanagedFunctionPointer(CallingConvention.StdCall)]private delegate int Release(IntPtr self);
- [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate int Terminate();
+ [UnmanagedFunctionPointer(CallingConvention.Cdecl)]internal delegate int Version(out ulong version);
+ [UnmanagedFunctionPointer(CallingConvention.Cdecl)]internal delegate int Init(ulong version,out IntPtr system);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int GetObject(IntPtr self,out IntPtr value);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate uint Size(IntPtr self);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int At(IntPtr self,uint index,out IntPtr value);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int TypeValue(IntPtr self,out int value);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int Feature(IntPtr self,IntPtr gpu,out IntPtr value);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int Flag(IntPtr self,out byte value);
+ [UnmanagedFunctionPointer(CallingConvention.StdCall)]internal delegate int Release(IntPtr self);
+ [UnmanagedFunctionPointer(CallingConvention.Cdecl)]internal delegate int Terminate();
  /// <summary>
  /// Slot reads the table pointer stored at the object, then the entry at index; on 64-bit, index 3
  /// sits at byte offset 24. Drop ignores a zero pointer and calls entry 1 as Release.
  /// </summary>
- private static T Slot<T>(IntPtr obj,int index)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(obj),index*IntPtr.Size));private static void Drop(IntPtr obj){if(obj!=IntPtr.Zero)Slot<Release>(obj,1)(obj);}
+ internal static T Slot<T>(IntPtr obj,int index)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(obj),index*IntPtr.Size));internal static void Drop(IntPtr obj){if(obj!=IntPtr.Zero)Slot<Release>(obj,1)(obj);}
  /// <summary>
  /// This returns before amdadlx64.dll is loaded when WMI finds no AMD device.
  /// </summary>
@@ -38,7 +38,7 @@ internal sealed class AmdAdapter:IGpuAdapter{public string Vendor=>"AMD";
  /// <summary>
  /// A nonzero status throws, and GpuAdapters.Inspect turns that into an AMD Failed row.
  /// </summary>
- private static void Check(int code){if(code!=0)throw new InvalidOperationException("ADLX status "+code);}
+ internal static void Check(int code){if(code!=0)throw new InvalidOperationException("ADLX status "+code);}
 }
 internal sealed class IntelAdapter:IGpuAdapter{public string Vendor=>"Intel";
  /// <summary>

@@ -90,4 +90,31 @@ public sealed class CommandLineTests : IDisposable
     {
         Assert.Equal(14, cli.Run("--acceptance-test", cli.PathOf("acceptance.txt")));
     }
+
+    [Fact]
+    public void GpuJsonReportsEachVendorAsUnreadableHere()
+    {
+        var output = cli.PathOf("gpu.json");
+        Assert.Equal(0, cli.Run("--gpu-json", output));
+        var rows = JsonSerializer.Deserialize<GpuFeature[]>(File.ReadAllText(output))!;
+        Assert.Equal(new[] { "NVIDIA", "AMD", "Intel" }, rows.Where(r => r is { Feature: "Initialization", Stage: GpuStage.Failed }).Select(r => r.Vendor));
+        Assert.Equal(2, rows.Count(r => r.Stage == GpuStage.NotTested));
+        Assert.Equal(5, rows.Length);
+    }
+
+    [Fact]
+    public void TelemetryReportsTheLibraryMissing()
+    {
+        var output = cli.PathOf("telemetry.txt");
+        Assert.Equal(0, cli.Run("--telemetry-read", output));
+        Assert.Equal("NVIDIA NVML: İmzalı sürücü kitaplığı bulunamadı veya desteklenmiyor.", File.ReadAllText(output));
+    }
+
+    [Fact]
+    public void PhysicalGpuDialogStartsWithEveryGateClosed()
+    {
+        var output = cli.PathOf("physical.txt");
+        Assert.Equal(0, cli.Run("--physical-ui-smoke", output));
+        Assert.Equal(2, File.ReadAllLines(output).Count(line => line.StartsWith("PASS")));
+    }
 }
