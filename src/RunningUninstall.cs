@@ -157,5 +157,29 @@ internal static partial class RunningUninstall
         }
     }
 
-    private static LockState FileState() => throw new NotImplementedException();
+    /// <summary>
+    /// No file is Free; an unreadable or malformed one is Uncertain, which offers Reset. A pid
+    /// that is gone, or now names another process (other start time or name), is a stale lock:
+    /// the file is removed and the state is Free. Otherwise the recorded process still runs.
+    /// </summary>
+    private static LockState FileState()
+    {
+        LockFile? file;
+        try
+        {
+            var path = LockPath();
+            if (!File.Exists(path)) return LockState.Free;
+            file = JsonSerializer.Deserialize<LockFile>(File.ReadAllText(path));
+        }
+        catch (Exception) { return LockState.Uncertain; }
+        if (file is null || file.Kind is not (Reserved or Tracked) || file.Pid <= 0 || file.Name is null) return LockState.Uncertain;
+        var (alive, start, name) = Probe(file.Pid);
+        if (!alive || file.StartTicksUtc is { } ticks && start is { } started && started.Ticks != ticks
+            || file.Name.Length > 0 && name.Length > 0 && !string.Equals(file.Name, name, StringComparison.OrdinalIgnoreCase))
+        {
+            DeleteLock();
+            return LockState.Free;
+        }
+        return LockState.Running;
+    }
 }

@@ -159,7 +159,7 @@ internal static class SoftwareSetup
             // An exit code of 0 is not trusted alone. Detectable packages are re-checked, and one
             // still found present is marked Failed.
             if (state == SetupState.Removed && p.Detectable
-                && CheckRemoval(p, ledger.ArpFor(p.Key), manager.InstalledIds(token), TryArpRecords(manager)) == RemovalCheck.Present)
+                && CheckRemoval(p, SetupCatalog.WingetIds(p).SelectMany(id => ledger.ArpFor(id) ?? []).ToArray(), manager.InstalledIds(token), TryArpRecords(manager)) == RemovalCheck.Present)
                 state = SetupState.Failed;
             rows.Add(new SetupPlanRow(p, state, exitCode));
         }

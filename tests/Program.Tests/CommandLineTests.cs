@@ -117,4 +117,11 @@ public sealed class CommandLineTests : IDisposable
         Assert.Equal(0, cli.Run("--physical-ui-smoke", output));
         Assert.Equal(2, File.ReadAllLines(output).Count(line => line.StartsWith("PASS")));
     }
+
+    [Fact]
+    public void DriverJobIsOffWhileRiskyFeaturesAreOff()
+    {
+        Assert.Equal(15, cli.Run("--setup-drivers", cli.PathOf("request.json"), cli.PathOf("result.json")));
+        Assert.False(File.Exists(cli.PathOf("result.json")));
+    }
 }
