@@ -43,7 +43,134 @@ internal sealed class ShellViewModel : Notify
     private bool nvRecoveryFailed;
     public UiCatalog T { get; }
 
-    internal ShellViewModel(bool testMode = false, bool simulatedPackage = false) => throw new NotImplementedException();
+    /// <summary>
+    /// Test mode reads no preferences, starts dark and never touches the installed user's data:
+    /// the setup page is a fixture and no recovery is probed.
+    /// </summary>
+    internal ShellViewModel(bool testMode = false, bool simulatedPackage = false)
+    {
+        this.testMode = testMode;
+        this.simulatedPackage = simulatedPackage;
+        T = new UiCatalog();
+        var preferences = testMode ? new UiPreferences(T.Turkish, "Dark", true, false) : PreferenceStore.Load();
+        if (!testMode) T.Set(preferences.Turkish);
+        theme = ThemePalette.Normalize(preferences.Theme);
+        reduceMotion = preferences.ReduceMotion;
+        discovery = preferences.DiscoverGames;
+        installedDiscovery = preferences.DiscoverInstalledGames;
+        measurement = new MeasurementSession();
+        fps = new PresentMonCapture();
+        sessionId = Guid.NewGuid().ToString("N");
+        activity = new UiEvent("Ready", []);
+        Snapshot = DeviceSnapshot.Empty;
+        gamePath = "";
+        vendor = "NVIDIA";
+        recoveryProbe = testMode ? () => false : () => PhysicalGpuValidation.PendingRuns().Length > 0 || GpuOperationStore.PendingCount() > 0;
+        // A blocked row stays in the review list, so the reason it cannot run is shown.
+        SelectableActions = new System.Windows.Data.ListCollectionView(Actions) { Filter = row => row is ActionRow { CanSelect: true } or ActionRow { IsBlocked: true } };
+        commands = new();
+        UiCommand Command(Action<object?> run, Func<object?, bool>? can = null) { var command = new UiCommand(run, can); commands.Add(command); return command; }
+        void Review(object? _) => Go("Review");
+
+        HardwareCommand = Command(async _ => await Guard(async token =>
+        {
+            Snapshot = await Task.Run(() => CompatibilityDetector.Read(token), token);
+            hardwareRead = true;
+            PopulateHardware();
+            SetActivity("Ready");
+        }), _ => !Busy);
+        LanguageCommand = Command(p => { SetLanguage(string.Equals(p as string, "tr", StringComparison.OrdinalIgnoreCase)); PersistLanguage(); });
+        ThemeCommand = Command(p => { Theme = p as string ?? "Dark"; PersistTheme(); });
+        NavigateCommand = Command(p => Go(p as string ?? "Dashboard"));
+        AnalyzeCommand = Command(async _ => await AnalyzeAsync(), _ => !Busy);
+        PreviewCommand = Command(Review, _ => Plan is not null);
+        ChooseProfileCommand = Command(p =>
+        {
+            if (p as string == "Gaming") Gaming = true;
+            else if (p as string == "Custom") Custom = true;
+            else General = true;
+        }, _ => !Busy);
+        ApplyCommand = Command(async _ => await ApplyAsync(), _ => CanApply);
+        CancelCommand = Command(_ => cancellation?.Cancel(), _ => Busy && cancellation is not null);
+        CleanupCommand = Command(async _ => await AnalyzeAsync(cleanupOnly: true), _ => !Busy);
+        StageCleanupCommand = Command(Review, _ => Plan is not null && EligibleCount > 0);
+        RefreshCommand = Command(async _ => await RefreshLocalAsync(), _ => !Busy);
+        RestoreCommand = Command(async _ => await RestoreAsync(), _ => !Busy && SelectedHistory is { CanRestore: true });
+        RestoreFileCommand = Command(async _ => await RestoreFileAsync(), _ => !Busy && SelectedFile is { CanRestore: true });
+        OpenCategoryCommand = Command(_ => OpenCategory(), _ => SelectedCategory is not null);
+        DeleteCategoryCommand = Command(async _ => await DeleteCategoryAsync(), _ => !Busy && SelectedCategory is { CanDelete: true });
+        ExportCommand = Command(async _ =>
+        {
+            if (testMode) return;
+            await Guard(async token =>
+            {
+                report = await Task.Run(() => PrivacyStore.ExportSummary(Snapshot!, OptimizationExecutor.History()), token);
+                SetActivity("Exported");
+            });
+        }, _ => !Busy);
+        SaveSettingsCommand = Command(_ =>
+        {
+            if (testMode) return;
+            try { PreferenceStore.Save(new UiPreferences(T.Turkish, Theme, ReduceMotion, DiscoveryConsent, InstalledDiscoveryConsent)); SetActivity("SavedSettings"); }
+            catch (Exception) { SetActivity("LanguageSaveFailed"); }
+        });
+        ChooseGameCommand = Command(_ => ChooseGame(), _ => !Busy);
+        DiscoverGamesCommand = Command(async _ => await DiscoverGamesAsync(), _ => !Busy);
+        ProbePhysicalCommand = Command(async _ => await ProbePhysicalAsync(), _ => !Busy && CanProbePhysical);
+        RunPhysicalCommand = Command(async _ => await RunPhysicalAsync(false), _ => CanRunPhysical);
+        RecoverPhysicalCommand = Command(async _ => await RunPhysicalAsync(true), _ => PhysicalRecoveryPending && !Busy && !PackageRestricted);
+        RunTestsCommand = Command(async _ => await RunTestsAsync(), _ => !Busy && !testMode);
+        OpenReportCommand = Command(_ => OpenReport(), _ => report is not null);
+        ImportBeforeCommand = Command(async _ => await ImportAsync(true), _ => !Busy);
+        ImportAfterCommand = Command(async _ => await ImportAsync(false), _ => !Busy);
+        StartFpsCommand = Command(async _ => await StartFpsAsync(), _ => !Busy && !testMode && SelectedGame is not null);
+        StopFpsCommand = Command(async _ => await StopFpsAsync(), _ => !Busy && !testMode);
+        LicensesCommand = Command(_ => ShowNotices());
+        CopyCommand = Command(_ =>
+        {
+            try { System.Windows.Clipboard.SetText(TechnicalDetails); }
+            catch (Exception ex) when (ex is ExternalException or InvalidOperationException) { }
+        }, _ => HasTechnical);
+        RestoreSessionCommand = Command(async _ => await RestoreSessionAsync(), _ => !Busy && !testMode && SelectedHistory is { CanRestore: true, Raw.PlanId: not null });
+        QuickProfileCommand = Command(async p => await QuickProfileAsync(p as string ?? ""), _ => !Busy && !PackageRestricted);
+        QuickRestoreCommand = Command(async _ => await QuickRestoreAsync(), _ => !Busy && !PackageRestricted);
+        OpenWindowsPowerCommand = Command(_ => OpenWindowsSettings("ms-settings:powersleep"));
+        OpenWindowsGraphicsCommand = Command(_ => OpenWindowsSettings("ms-settings:display-advancedgraphics"));
+        SaveReadinessReportCommand = Command(_ =>
+        {
+            if (testMode || Plan is null) return;
+            try { report = PerformanceReadiness.SaveReport(SelectedMode, Snapshot!, Plan, T); SetActivity("ReadinessReportSaved"); }
+            catch (Exception e) { Error(e); }
+        }, _ => !Busy && Plan is not null);
+        ShowAgreementCommand = Command(_ => ShowAgreementAgain());
+        FindGamesCommand = Command(async _ =>
+        {
+            InstalledDiscoveryConsent = true;
+            if (!testMode) try { PreferenceStore.Save(new UiPreferences(T.Turkish, Theme, ReduceMotion, DiscoveryConsent, InstalledDiscoveryConsent)); } catch (Exception) { }
+            await AnalyzeAsync();
+        }, _ => !Busy && CanFindGames);
+        SaveCardCommand = Command(_ => SaveCard(), _ => CanSaveCard);
+        Setup = testMode ? SetupViewModel.ForFixture(T, simulatedPackage) : SetupViewModel.ForHost(T);
+        Setup.Confirm = Confirm;
+        BuildNavigation("Dashboard");
+    }
+
+    /// <summary>
+    /// Undoes every applied change of the selected session, newest first, after a confirmation
+    /// that names how many changes it undoes.
+    /// </summary>
+    private async Task RestoreSessionAsync()
+    {
+        if (SelectedHistory?.Raw.PlanId is not { } planId || testMode) return;
+        var count = HistoryRows.Count(h => h.Raw.PlanId == planId && h.Raw.State == "AppliedVerified" && h.Raw.Kind != "ShaderCache");
+        if (!await Confirm(T["RestoreSession"], T["RestoreSessionBody"], T.Get("RestoreSessionCount", count))) return;
+        await Guard(async token =>
+        {
+            var verified = await Task.Run(() => OptimizationExecutor.RestoreSession(planId), token);
+            SetActivity(verified ? "Restored" : "RecoveryConflict");
+            await ReadLocalAsync();
+        });
+    }
     public ObservableCollection<NavRow> Navigation { get; } = new();
     public ObservableCollection<ActionRow> Actions { get; } = new();
 
