@@ -43,9 +43,11 @@ internal static class Engine
  }
  /// <summary>
  /// The acceptance check returns a message. The package and agreement checks throw. Any pending
- /// journal or run skips Apply.
+ /// journal or run skips Apply. Engine.Apply and PowerPlan.ApplyBalanced both start here; null
+ /// means the write may go on.
  /// </summary>
- internal static string Apply(){if(!new NativeWindowsSettings().PhysicalAcceptance)return Words.T("Atlandı: fiziksel Windows uygulama/geri alma kabulü eksik.","Skipped: physical Windows apply/restore acceptance missing.");PackageSafety.RequireUnpackaged();UserAgreement.RequireAccepted();if(ProfileJournal.Pending()>0||GpuOperationStore.PendingCount()>0||PhysicalGpuValidation.PendingRuns().Length>0||(!OptimizationPlan.InExecution&&OptimizationPlan.Pending()>0||ReversibleCleanup.Pending()>0))return "Atlandı: önce yarım GPU doğrulamasını kurtarın.";
+ internal static string? ApplyBlocked(){if(!new NativeWindowsSettings().PhysicalAcceptance)return Words.T("Atlandı: fiziksel Windows uygulama/geri alma kabulü eksik.","Skipped: physical Windows apply/restore acceptance missing.");PackageSafety.RequireUnpackaged();UserAgreement.RequireAccepted();if(ProfileJournal.Pending()>0||GpuOperationStore.PendingCount()>0||PhysicalGpuValidation.PendingRuns().Length>0||(!OptimizationPlan.InExecution&&OptimizationPlan.Pending()>0||ReversibleCleanup.Pending()>0))return "Atlandı: önce yarım GPU doğrulamasını kurtarın.";return null;}
+ internal static string Apply(){if(ApplyBlocked() is { } skipped)return skipped;
    string local=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
    // Any backup file in the V2, V3 or V4 folders blocks Apply, so two backups never exist side by
    // side.

@@ -22,8 +22,6 @@ internal sealed class NativePerformanceSystem : IPerformanceSystem
     private static extern uint PowerReadACValueIndex(nint root, ref Guid scheme, ref Guid subgroup, ref Guid setting, out uint value);
     [DllImport("powrprof.dll")]
     private static extern uint PowerWriteACValueIndex(nint root, ref Guid scheme, ref Guid subgroup, ref Guid setting, uint value);
-    [DllImport("powrprof.dll")]
-    private static extern uint PowerSetActiveScheme(nint root, ref Guid scheme);
 
     /// <summary>SPIF_UPDATEINIFILE | SPIF_SENDCHANGE when the change must outlive the session.</summary>
     private static uint Update(bool persist) => persist ? 3u : 0u;
@@ -106,7 +104,7 @@ internal sealed class NativePerformanceSystem : IPerformanceSystem
     {
         RequireWritable();
         uint status = PowerWriteACValueIndex(0, ref scheme, ref subgroup, ref setting, value);
-        if (status == 0) status = PowerSetActiveScheme(0, ref scheme);
         if (status != 0) throw new Win32Exception((int)status);
+        PowerPlan.Set(scheme);
     }
 }

@@ -71,6 +71,7 @@ internal sealed class ShellViewModel : Notify
         commands = new();
         UiCommand Command(Action<object?> run, Func<object?, bool>? can = null) { var command = new UiCommand(run, can); commands.Add(command); return command; }
         void Review(object? _) => Go("Review");
+        void SavePreferences() => PreferenceStore.Save(new UiPreferences(T.Turkish, Theme, ReduceMotion, DiscoveryConsent, InstalledDiscoveryConsent));
 
         HardwareCommand = Command(async _ => await Guard(async token =>
         {
@@ -111,7 +112,7 @@ internal sealed class ShellViewModel : Notify
         SaveSettingsCommand = Command(_ =>
         {
             if (testMode) return;
-            try { PreferenceStore.Save(new UiPreferences(T.Turkish, Theme, ReduceMotion, DiscoveryConsent, InstalledDiscoveryConsent)); SetActivity("SavedSettings"); }
+            try { SavePreferences(); SetActivity("SavedSettings"); }
             catch (Exception) { SetActivity("LanguageSaveFailed"); }
         });
         ChooseGameCommand = Command(_ => ChooseGame(), _ => !Busy);
@@ -146,7 +147,7 @@ internal sealed class ShellViewModel : Notify
         FindGamesCommand = Command(async _ =>
         {
             InstalledDiscoveryConsent = true;
-            if (!testMode) try { PreferenceStore.Save(new UiPreferences(T.Turkish, Theme, ReduceMotion, DiscoveryConsent, InstalledDiscoveryConsent)); } catch (Exception) { }
+            if (!testMode) try { SavePreferences(); } catch (Exception) { }
             await AnalyzeAsync();
         }, _ => !Busy && CanFindGames);
         SaveCardCommand = Command(_ => SaveCard(), _ => CanSaveCard);
