@@ -18,8 +18,6 @@ internal static class ElevatedDriverJob
 
     internal static async Task<DriverInstallResult> LaunchAsync(IReadOnlyCollection<string> ids, CancellationToken token)
     {
-        // Windows Update ids are GUIDs; anything else never reaches the elevated child.
-        if (ids.Any(id => !Guid.TryParse(id, out _))) throw new InvalidDataException("Unexpected driver update id");
         var job = Guid.NewGuid().ToString("N");
         var request = Path.Combine(DataPaths.Folder("Logs"), "driver-request-" + job + ".json");
         var result = Path.Combine(DataPaths.Folder("Logs"), "driver-result-" + job + ".json");

@@ -125,7 +125,7 @@ namespace PCOptimizer
         extension(string text)
         {
             internal string Replace(string oldValue, string? newValue, StringComparison comparison)
-                => comparison == StringComparison.Ordinal ? text.Replace(oldValue, newValue)
+                => comparison != StringComparison.OrdinalIgnoreCase ? text.Replace(oldValue, newValue)
                     : Regex.Replace(text, Regex.Escape(oldValue), (newValue ?? "").Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
     }

@@ -17,7 +17,7 @@ internal static class OptimizationPlan
     internal static bool InExecution => executionDepth > 0;
     internal static string Folder => Path.Combine(DataPaths.Folder("Backups"), "ProfileRuns");
     /// <summary>
-    /// Safe mode recommends every startup candidate. Other modes recommend only Edge auto-launch
+    /// General mode recommends every startup candidate. Other modes recommend only Edge auto-launch
     /// entries; the rest are listed but start unticked.
     /// </summary>
     internal static bool DefaultStartup(OptimizationMode mode, string name) => mode == OptimizationMode.General || name.StartsWith("MicrosoftEdgeAutoLaunch_", StringComparison.OrdinalIgnoreCase);

@@ -7,8 +7,8 @@ namespace PCOptimizer;
 /// The classic window's controlled physical GPU validation: the WPF physical panel's flow in
 /// WinForms controls. Probe reads conservative candidates in a child process; Run needs risky
 /// features on, an unpackaged build, nothing pending, a candidate and every consent, and a
-/// confirmation; Recover replays a pending run's own request. Every consent starts unchecked and
-/// is cleared again after a run.
+/// confirmation; Recover restores interrupted per-game NVIDIA journals, else replays a pending
+/// run's own request. Every consent starts unchecked and is cleared again after a run.
 /// </summary>
 internal sealed class PhysicalGpuDialog : Form
 {
@@ -102,6 +102,9 @@ internal sealed class PhysicalGpuDialog : Form
         PhysicalRequest request;
         if (recovery)
         {
+            // Interrupted per-game NVIDIA journals are reconciled first, as the main window does.
+            var recovered = await Task.Run(() => NvidiaPerGame.RecoverPending());
+            if (recovered > 0) { output.Text = t.Get("NvGameRecovered", recovered); return; }
             var pending = PhysicalGpuValidation.PendingRuns();
             if (pending.Length == 0) { output.Text = PhysicalGpuValidation.History(); return; }
             // Recovery replays the original request; it never takes the candidates or consents on

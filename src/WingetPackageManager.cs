@@ -85,7 +85,6 @@ internal sealed class WingetPackageManager(InstallLedger ledger) : IPackageManag
                 if (!process.WaitForExit((int)timeout.TotalMilliseconds)) RunningUninstall.OnTimeout(process, track: true);
                 var code = process.ExitCode;
                 RunningUninstall.End();
-                process.Dispose();
                 return code;
             }
             RunningUninstall.Reserve();

@@ -88,7 +88,7 @@ internal sealed class CapabilityRow(UiCatalog t, GpuFeature raw) : Notify
     }
     /// <summary>
     /// NoDevice is a subset of Unsupported, so it must be tested first. Any stage that is not
-    /// Present, Unsupported or Failed reads as Unverified.
+    /// Read, Unsupported or Failed reads as Unverified.
     /// </summary>
     public string Support => t[raw.Stage == GpuStage.Read ? "ReadOnly"
         : NoDevice ? "GpuNotDetected" : raw.Stage == GpuStage.Unsupported ? "NotSupported" : ReadFailed ? "GpuNotRead" : "Unverified"];
