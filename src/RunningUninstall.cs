@@ -125,7 +125,8 @@ internal static partial class RunningUninstall
         // A process that survives is tracked rather than disposed, because State keeps polling it
         // through the lock.
         if (!killed && track) { Register(process); throw new UninstallStillRunningException(); }
-        if (killed && track) End();
+        // A killed process is forgotten before its disposal, so State does not poll a disposed one.
+        if (killed && track) { lock (gate) if (ReferenceEquals(current, process)) current = null; End(); }
         if (process is IDisposable d && killed) d.Dispose();
         throw new TimeoutException("winget zaman aşımı");
     }

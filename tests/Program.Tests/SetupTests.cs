@@ -102,6 +102,11 @@ public sealed class SetupTests(WindowsState state)
             Assert.True(winget.UninstallStateUnknown && winget.UninstallStillRunning);
             Assert.True(winget.ResetUninstallLock());
             Assert.Equal(RunningUninstall.LockState.Free, RunningUninstall.State);
+            // A removal killed at its timeout no longer holds the lock.
+            var child = new TrackedProcess(System.Diagnostics.Process.Start("sleep", "30")!);
+            RunningUninstall.Register(child);
+            Assert.Throws<TimeoutException>(() => RunningUninstall.OnTimeout(child, track: true));
+            Assert.Equal(RunningUninstall.LockState.Free, RunningUninstall.State);
         }
         finally { (RunningUninstall.LockPath, RunningUninstall.Probe) = (lockPath, probe); }
     }
