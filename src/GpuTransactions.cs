@@ -176,6 +176,14 @@ internal sealed class GpuTransactionManager
             throw new GpuCriticalException("Critical GPU recovery failure; all further changes blocked. Operation " + r.Id + "." + note, ex);
         }
     }
-    internal string[] InterruptedIds() => Directory.EnumerateFiles(folder, "*.json").Select(Path.GetFileNameWithoutExtension).OfType<string>().Where(id => Load(id).State is "Prepared" or "Applying" or "Applied" or "RollingBack" or "CriticalNeedsReview").ToArray();
+    /// <summary>
+    /// A journal that can't be loaded is left out, so the others can still be recovered; Pending
+    /// keeps counting it.
+    /// </summary>
+    internal string[] InterruptedIds() => Directory.EnumerateFiles(folder, "*.json").Select(Path.GetFileNameWithoutExtension).OfType<string>().Where(id =>
+    {
+        try { return Load(id).State is "Prepared" or "Applying" or "Applied" or "RollingBack" or "CriticalNeedsReview"; }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return false; }
+    }).ToArray();
     internal GpuTransaction Inspect(string id) => Load(id);
 }

@@ -32,7 +32,7 @@ sealed class MainForm:Form
  /// Disabling the button panel keeps a second Run from starting and replacing the cancellation
  /// source mid-operation. Cancel is offered only when the action polls the token.
  /// </summary>
- async Task Run(Func<string> action,bool report,bool cancellable=false){buttons.Enabled=false;cancel.Enabled=cancellable;progress.Visible=true;cancellation=new();status.Text=cancellable?"Çalışıyor...":"Çalışıyor; başlayan Windows API çağrısı kesilemez.";
+ async Task Run(Func<string> action,bool report,bool cancellable=false){buttons.Enabled=false;cancel.Enabled=cancellable;progress.Visible=true;var own=cancellation=new();status.Text=cancellable?"Çalışıyor...":"Çalışıyor; başlayan Windows API çağrısı kesilemez.";
   // Status is chosen by the ordinal prefix of the result text, so these words must match exactly
   // how actions begin their results. A report is written only on success and only when requested.
   try{string text=await Task.Run(action);output.Text=text;status.Text=text.StartsWith("Atlandı",StringComparison.Ordinal)?"Atlandı":text.StartsWith("Zaten",StringComparison.Ordinal)?"Zaten uygun":text.StartsWith("İptal",StringComparison.Ordinal)?"İptal edildi":text.StartsWith("Kısmi",StringComparison.Ordinal)?"Kısmi işlem":"İşlem sonuçları hazır";if(report)
@@ -40,7 +40,9 @@ sealed class MainForm:Form
   catch(OperationCanceledException){status.Text="İptal edildi";output.AppendText(
    "\r\nİptal edildi. Önceden tamamlanan adımlar korunur; silinen dosyalar geri alınamaz.");}
   catch(Exception ex){bool notRestored=ex is RollbackFailedException;status.Text=notRestored?Words.T("GERİ ALINAMADI / yarım kaldı","NOT RESTORED / left half-changed"):"Başarısız";output.Text="İşlem başarısız: "+ex.Message;try{Engine.Log("Hata: "+ex.GetType().Name+": "+ex.Message);}catch(Exception log){output.AppendText("\r\n"+Words.T("Hata günlüğe yazılamadı: ","The error could not be written to the log: ")+RollbackNotice.Describe(log));}string? note=RollbackGuard.NoteOf(ex);if(note!=null)output.AppendText("\r\n"+note);}
-  finally{cancellation.Dispose();cancellation=null;progress.Visible=false;cancel.Enabled=false;buttons.Enabled=true;}}
+  // A cleanup confirmed while another action runs overlaps it. The older run then leaves the newer
+  // one's token source and the disabled buttons alone.
+  finally{own.Dispose();if(cancellation==own){cancellation=null;progress.Visible=false;cancel.Enabled=false;buttons.Enabled=true;}}}
  /// <summary>
  /// ToString supplies the text the process ComboBox displays.
  /// </summary>
@@ -177,6 +179,6 @@ sealed class MainForm:Form
    output.Text=FormatStats(isBefore?"ÖNCE":"SONRA",stats)+"\r\n1% low = 1000 / en yavaş %1 karenin ortalama frametime değeri. Süre, geçerli frametime değerlerinin toplamıdır.";
    status.Text="CSV okundu";}catch(Exception ex){status.Text="Başarısız";output.Text=ex.Message;}}
  static string FormatStats(string label,FrameStats s)=>$"{label}\r\nAkış: {s.Group}\r\nKare: {s.Samples}; atılan geçersiz: {s.Rejected}; süre (yalnızca geçerli frametime toplamı): {s.DurationSeconds} sn\r\nOrtalama FPS: {s.AverageFps}; 1% low: {s.LowOnePercent}\r\nFrametime p50/p95/p99: {s.P50Ms}/{s.P95Ms}/{s.P99Ms} ms; standart sapma: {s.StdDevMs} ms\r\n50 ms üzeri kare: {s.FramesOver50Ms} (sabit eşik göstergesi)\r\nUyarı: Dropped kareler ayrıca filtrelenmez; değer görüntülenen FPS ile farklı olabilir.\r\nDosya: {s.Path}\r\n";
- void Compare(){if(before==null||after==null){status.Text="Atlandı: önce ve sonra CSV seçin.";return;}var text=FormatStats("ÖNCE",before)+"\r\n"+FormatStats("SONRA",after)+"\r\nDoğrudan karşılaştırılamaz: oyun, sahne, çözünürlük, grafik ve güç koşulları doğrulanmadı. PresentMon yakalaması kullanılmışsa kayıt dosyalarının aynı koşullarda alındığını kullanıcı doğrulamalıdır.";var path=Engine.Report("FPS ve frametime",text);output.Text=text+"\r\nRapor: "+path;status.Text="Rapor oluşturuldu";}
+ void Compare(){if(before==null||after==null){status.Text="Atlandı: önce ve sonra CSV seçin.";return;}var text=FormatStats("ÖNCE",before)+"\r\n"+FormatStats("SONRA",after)+"\r\nDoğrudan karşılaştırılamaz: oyun, sahne, çözünürlük, grafik ve güç koşulları doğrulanmadı. PresentMon yakalaması kullanılmışsa kayıt dosyalarının aynı koşullarda alındığını kullanıcı doğrulamalıdır.";try{var path=Engine.Report("FPS ve frametime",text);output.Text=text+"\r\nRapor: "+path;status.Text="Rapor oluşturuldu";}catch(Exception ex){output.Text=text+"\r\nRapor oluşturulamadı: "+ex.Message;status.Text="Başarısız";}}
  void Btn(string text,EventHandler click){var button=new Button{Text=TechnicalLanguage.Text(text),AutoSize=true,Height=36,Margin=new(4)};button.Click+=click;buttons.Controls.Add(button);}
 }

@@ -28,8 +28,8 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
     public string Identity => BackendId;
     public bool WriteAuthorized {
         get {
-            // RecoveryOnly consent allows writes even with RiskyFeatures disabled. Every other
-            // condition still applies.
+            // RecoveryOnly consent allows writes even with RiskyFeatures disabled; CompareWrite then
+            // takes only the rollback direction. Every other condition still applies.
             if (!(RiskyFeatures.Enabled || consent?.RecoveryOnly == true) || !NewGlobalTestsEnabled ||
                 consent is not { ExplicitConsent: true, GlobalPowerConsent: true } ||
                 !consent.DedicatedPhysicalTestHost && !consent.AuthorizedCurrentHostTest ||
@@ -247,7 +247,10 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
     /// </summary>
     public void CompareWrite(GpuSettingState expected, GpuSettingState desired) {
         if (!WriteAuthorized) throw new UnauthorizedAccessException("Explicit current-global power validation scope required");
-        consent!.Demand();
+        // A recovery-only consent passes the feature gate for the reverse write alone.
+        if (consent!.RecoveryOnly && !RiskyFeatures.Enabled && !(expected == approvedTarget && desired == approvedBefore))
+            throw new UnauthorizedAccessException("Recovery-only consent allows only the rollback write");
+        consent.Demand();
         // Both checks use record equality, context included. Only the approved forward write and
         // its exact reverse pass.
         bool applying = expected == approvedBefore && desired == approvedTarget;
@@ -287,11 +290,11 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
         using var drs = new Drs(); return UserEncode(drs.Read(allowMissing: true));
     }
     /// <summary>
-    /// The value is deleted without Save, so this reports what the inherited state would read as in
-    /// this session.
+    /// An explicit value is deleted without Save, so this reports what the inherited state would
+    /// read as in this session. A value already inherited is read as it is.
     /// </summary>
     internal static string UserInheritedState() {
-        using var drs = new Drs(); drs.Delete(); return UserEncode(drs.Read(allowMissing: true));
+        using var drs = new Drs(); if (drs.Read(allowMissing: true).State.Defined) drs.Delete(); return UserEncode(drs.Read(allowMissing: true));
     }
     /// <summary>
     /// Encodes as "value|explicit" or "value|inherited". A missing value gives "none|inherited".

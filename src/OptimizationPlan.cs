@@ -233,9 +233,9 @@ internal static class OptimizationPlan
                 proof = proof with { Issue = ex.Issue, RecoveryId = action.RecoveryReference?.Invoke() };
                 string current; try { current = action.Read(); } catch (Exception readError) { current = "unavailable (" + readError.GetType().Name + ")"; }
                 // A skip that nonetheless left the Desired state is rolled back, and the run
-                // stops.
+                // stops as cancelled, so earlier steps are undone below.
                 if (current == action.Before) Global(proof with { State = "SkippedNoChange", After = current, Error = ex.GetType().Name });
-                else if (current == action.Desired) { rollbackFailed = !ActionRollbackFailed(action, proof with { After = current }, ex); break; }
+                else if (current == action.Desired) { rollbackFailed = !ActionRollbackFailed(action, proof with { After = current }, ex); cancelled = true; break; }
                 else Global(proof with { State = "SkippedExternalChange", After = current, Error = ex.GetType().Name });
             }
             catch (Exception ex)
@@ -274,7 +274,11 @@ internal static class OptimizationPlan
         foreach (var path in Directory.EnumerateFiles(Folder, "*.json"))
         {
             // Only proofs from this machine and user SID are re-checked.
-            var proof = PhysicalGpuValidation.Load<PlanProof>(path); if (proof.Machine != Environment.MachineName || proof.Sid != Engine.Sid()) continue;
+            PlanProof proof;
+            // A proof that can't be read is listed for review, and the others are still re-checked.
+            try { proof = PhysicalGpuValidation.Load<PlanProof>(path); }
+            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { results.Add(Path.GetFileNameWithoutExtension(path) + " | CriticalNeedsReview"); continue; }
+            if (proof.Machine != Environment.MachineName || proof.Sid != Engine.Sid()) continue;
             string? now = proof.Kind switch
             {
                 "GameMode" => JsonSerializer.Serialize(Engine.ReadGameMode().Value),

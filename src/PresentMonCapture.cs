@@ -83,5 +83,12 @@ internal sealed class PresentMonCapture : IDisposable
             throw new InvalidOperationException($"FPS kaydı tamamlanmadı. Çıkış kodu: {code} {errors}");
         return $"Kayıt tamamlandı: {OutputPath}\r\nCSV analizi için FPS CSV düğmesini kullanın.";
     }
-    public void Dispose() => capture?.Dispose();
+    /// <summary>
+    /// A recording still running is ended with its owner, not left to its five-minute limit.
+    /// </summary>
+    public void Dispose()
+    {
+        try { if (IsRunning) capture!.Kill(); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        capture?.Dispose();
+    }
 }

@@ -14,12 +14,17 @@ internal static class ProfileJournal
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Writing to a temporary file with WriteThrough and Flush(true), then moving it over the
-        // target, means a crash leaves either the old record or the complete new one. CreateNew
-        // throws if a leftover .tmp exists.
-        string temporary = path + ".tmp";
-        using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
-        { JsonSerializer.Serialize(stream, record); stream.Flush(true); }
-        File.Move(temporary, path, true);
+        // target, means a crash leaves either the old record or the complete new one. Each save
+        // has its own temporary name, so a leftover one never blocks a later save, and the
+        // finally block removes it if the move didn't happen.
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+            { JsonSerializer.Serialize(stream, record); stream.Flush(true); }
+            File.Move(temporary, path, true);
+        }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
     internal static string Execute(string feature, Func<string> read, Func<string> action, string? testFolder = null)
     {
@@ -37,7 +42,10 @@ internal static class ProfileJournal
             // the recorded state, and any other text becomes NoChange.
             string state = result.StartsWith("Uygulandı", StringComparison.Ordinal) ? "AppliedVerifiedByManager"
                 : result.StartsWith("Atlandı", StringComparison.Ordinal) ? "Skipped" : "NoChange";
-            Save(path, original with { State = state, After = current, Detail = DataPaths.Mask(result) });
+            // The action has succeeded, so a failed final write is only noted. The Prepared record
+            // stays and ReviewRecovered checks it later.
+            try { Save(path, original with { State = state, After = current, Detail = DataPaths.Mask(result) }); }
+            catch (Exception journalFailure) { return $"{id} | {state} | {result} | " + Words.T("Kayıt yazılamadı: ", "The record could not be written: ") + RollbackNotice.Describe(journalFailure); }
             return $"{id} | {state} | {result}";
         }
         catch (Exception failure)

@@ -411,7 +411,7 @@ internal sealed class ReversibleCleanup
                 // payload is refused before DPAPI runs.
                 if (Convert.ToHexString(SHA256.HashData(cipher)) != r.CipherHash)
                     throw new CryptographicException("Encrypted backup modified");
-                data = LocalDataProtection.Unprotect(cipher);
+                data = unprotect(cipher);
             }
             catch (Exception failure)
             {

@@ -261,7 +261,8 @@ internal static class SafeCleanup
             Marshal.Copy(descriptor, bytes, 0, (int)length);
             // Any exception, including a malformed descriptor, becomes SECURITY_UNREADABLE rather
             // than propagating.
-            return SecurityDescriptorIssue(bytes, WindowsIdentity.GetCurrent().User, stage);
+            using var identity = WindowsIdentity.GetCurrent();
+            return SecurityDescriptorIssue(bytes, identity.User, stage);
         }
         catch (Exception ex) { return CleanupDiagnostics.FromException(stage, ex, "SECURITY_UNREADABLE"); }
         finally { if (descriptor != nint.Zero) LocalFree(descriptor); }

@@ -65,19 +65,24 @@ internal static class SetupCatalog
         {
             p.NameEn.Split(" (", System.StringSplitOptions.None)[0].Split(" + ", System.StringSplitOptions.None)[0].Trim(),
         };
-        // Winget id pieces of at least 3 characters, except "Microsoft", are also searched in
-        // names. "Microsoft.VCRedist.2015+.x64" gives VCRedist, 2015+ and x64, and "Valve.Steam"
-        // gives Valve and Steam. A null id adds no words.
+        // Winget id pieces of at least 3 characters, except "Microsoft" and pieces with a digit
+        // (years and architectures, which many programs share), are also searched in names.
+        // "Microsoft.VCRedist.2015+.x64" gives VCRedist, and "Valve.Steam" gives Valve and Steam.
+        // A null id gives no words.
         var idWords = (p.WingetId ?? "")
             .Split('.', System.StringSplitOptions.RemoveEmptyEntries)
-            .Where(x => x.Length >= 3 && !x.Equals("Microsoft", System.StringComparison.OrdinalIgnoreCase))
+            .Where(x => x.Length >= 3 && !x.Equals("Microsoft", System.StringComparison.OrdinalIgnoreCase) && !x.Any(char.IsDigit))
             .ToList();
-        nameLeads.AddRange(idWords);
+        // The first piece names the vendor. It counts only where the id names nothing else, as in
+        // "Zoom.Zoom"; otherwise every program of that vendor would match, so "Valve.Steam" adds
+        // only Steam.
+        bool separateVendor = idWords.Skip(1).Any(x => !x.Equals(idWords[0], System.StringComparison.OrdinalIgnoreCase));
+        nameLeads.AddRange(separateVendor ? idWords.Skip(1) : idWords);
 
         // For Microsoft ids this is the piece after "Microsoft", because that word was dropped
-        // above. With no id words it is empty, and the length check below then skips the publisher
-        // test.
-        var publisherLead = idWords.FirstOrDefault() ?? "";
+        // above. With no id words, or a vendor that names no product, it is empty, and the length
+        // check below then skips the publisher test.
+        var publisherLead = separateVendor ? "" : idWords.FirstOrDefault() ?? "";
         // Matching is case-insensitive substring search, and leads shorter than 3 characters are
         // ignored. An empty list always gives false.
         return arp.Any(a =>

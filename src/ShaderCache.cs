@@ -165,8 +165,9 @@ internal static partial class ShaderCache
 
     /// <summary>A folder is a shader cache only when it is EXACTLY one of the verified targets (re-derived from
     /// the actual roots, spellings compared through Normalize) — not merely "shaped" like one — and only when
-    /// the local root lies inside the user's profile.</summary>
-    internal static bool IsShaderTargetPath(string baseFolder, ShaderRoots? roots = null)
+    /// the local root lies inside the user's profile. An opted-in scan passes its Steam libraries, and then the
+    /// unverified targets count too.</summary>
+    internal static bool IsShaderTargetPath(string baseFolder, ShaderRoots? roots = null, IReadOnlyList<string>? unverifiedLibraries = null)
     {
         roots ??= ShaderRoots.Known();
         var profile = Normalize(roots.Profile);
@@ -180,10 +181,10 @@ internal static partial class ShaderCache
         // The appended backslash means a path equal to the profile itself does not count as inside
         // it.
         bool InUserProfile(string? p) => p is not null && p.StartsWith(profile + "\\", StringComparison.OrdinalIgnoreCase);
-        // Only the verified list is rebuilt here, with no Steam libraries. A folder passes only
-        // when it equals one of those paths after normalization.
+        // Only the verified list is rebuilt here, unless the caller opted into unverified caches.
+        // A folder passes only when it equals one of those paths after normalization.
         foreach (var t in Targets(new ShaderRoots(profile, local,
-                     InUserProfile(localLow) ? localLow : null), Array.Empty<string>(), false))
+                     InUserProfile(localLow) ? localLow : null), unverifiedLibraries ?? Array.Empty<string>(), unverifiedLibraries is not null))
         {
             var full = Normalize(t.Path);
             if (full is not null && string.Equals(full, target, StringComparison.OrdinalIgnoreCase)) return true;
@@ -195,14 +196,16 @@ internal static partial class ShaderCache
     internal static bool UserOfCacheRunning()
     {
         if (Engine.KnownGameRunning()) return true;
-        foreach (var p in Process.GetProcesses())
+        var all = Process.GetProcesses();
+        try
         {
             // ProcessName throws for processes that exited after the snapshot; such a process is
             // ignored. Every Process object is disposed, even after a match.
-            try { if (LauncherProcesses.Contains(p.ProcessName)) return true; }
-            catch { }
-            finally { p.Dispose(); }
+            foreach (var p in all)
+                try { if (LauncherProcesses.Contains(p.ProcessName)) return true; }
+                catch { }
         }
+        finally { foreach (var p in all) p.Dispose(); }
         return false;
     }
 
@@ -249,7 +252,7 @@ internal static partial class ShaderCache
 
     /// <summary>Per-folder totals. A folder that exceeds the limit is still listed with the size that was
     /// measured, marked Truncated so the UI says it was only partially measured.</summary>
-    internal static List<ShaderGroup> Scan(IEnumerable<ShaderTarget> targets, ShaderRoots? roots = null)
+    internal static List<ShaderGroup> Scan(IEnumerable<ShaderTarget> targets, ShaderRoots? roots = null, IReadOnlyList<string>? unverifiedLibraries = null)
     {
         var list = new List<ShaderGroup>();
         foreach (var t in targets)
@@ -258,9 +261,9 @@ internal static partial class ShaderCache
             try
             {
                 // The checks run in order: the folder exists, it is fixed-local, and it equals a
-                // verified target. ValidateRoot can throw, and the catch below turns that into a
-                // skip.
-                if (!Directory.Exists(t.Path) || !LocalPathPolicy.TryFixedLocal(t.Path, out baseFolder) || !IsShaderTargetPath(baseFolder, roots)) continue;
+                // verified (or opted-in unverified) target. ValidateRoot can throw, and the catch
+                // below turns that into a skip.
+                if (!Directory.Exists(t.Path) || !LocalPathPolicy.TryFixedLocal(t.Path, out baseFolder) || !IsShaderTargetPath(baseFolder, roots, unverifiedLibraries)) continue;
                 // Prove the folder is well-formed before it is even considered.
                 SafeCleanup.ValidateRoot(baseFolder);
             }
@@ -307,7 +310,7 @@ internal static partial class ShaderCache
     /// scan time. The apply hook refuses while a game or launcher is running, then deletes the folder's files
     /// without a backup; a run that removed nothing is reported as skipped. The result reads "cleared" once
     /// every file that was not skipped is gone, otherwise it reports the live totals.</summary>
-    internal static PlanAction ActionFor(ShaderGroup group, Func<bool>? userRunning = null, ShaderRoots? roots = null)
+    internal static PlanAction ActionFor(ShaderGroup group, Func<bool>? userRunning = null, ShaderRoots? roots = null, IReadOnlyList<string>? unverifiedLibraries = null)
     {
         var skipped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         bool applied = false, partial = false;
@@ -337,7 +340,7 @@ internal static partial class ShaderCache
                 // The check runs at apply time, not only at scan time, because a game may start
                 // between the two.
                 if (running()) throw new PlanSkippedException(new CleanupIssue("SHADER_USER_RUNNING", "ShaderRunCheck"));
-                var r = DeleteWithoutBackup(group.Base, roots);
+                var r = DeleteWithoutBackup(group.Base, roots, unverifiedLibraries);
                 // A run where nothing real could be removed is not a success to book as zero.
                 if (r.Removed == 0)
                     throw new PlanSkippedException(r.FirstIssue ?? new CleanupIssue("IO_FAILURE", "ShaderApply"));
@@ -371,7 +374,8 @@ internal static partial class ShaderCache
             // Steam libraries are looked up only when unverified caches are opted in, because all
             // Steam targets are unverified.
             var libraries = includeUnverified ? SteamLibraries(steamRoot ?? SteamRoot()) : Array.Empty<string>();
-            foreach (var g in Scan(Targets(roots, libraries, includeUnverified), roots)) list.Add(ActionFor(g, userRunning, roots));
+            var unverified = includeUnverified ? libraries : null;
+            foreach (var g in Scan(Targets(roots, libraries, includeUnverified), roots, unverified)) list.Add(ActionFor(g, userRunning, roots, unverified));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
         {
@@ -393,16 +397,16 @@ internal static partial class ShaderCache
             Array.Empty<string>(), new CleanupIssue(code, stage, error));
     }
 
-    /// <summary>Deletes every file under a verified shader-cache folder, without a backup; the folders stay.
+    /// <summary>Deletes every file under a shader-cache target folder, without a backup; the folders stay.
     /// The target is proved again first. Each file is opened unshared without following links; a file in use
     /// is skipped and listed, any other failure is counted, and a file is deleted by disposition only when it
     /// has one name and its real path is still inside the folder.</summary>
-    internal static ShaderDeleteResult DeleteWithoutBackup(string baseFolder, ShaderRoots? roots)
+    internal static ShaderDeleteResult DeleteWithoutBackup(string baseFolder, ShaderRoots? roots, IReadOnlyList<string>? unverifiedLibraries = null)
     {
         string full;
         try
         {
-            if (!LocalPathPolicy.TryFixedLocal(baseFolder, out full) || !IsShaderTargetPath(full, roots)) return NeutralSkip("ROOT_UNSAFE", "ShaderTarget");
+            if (!LocalPathPolicy.TryFixedLocal(baseFolder, out full) || !IsShaderTargetPath(full, roots, unverifiedLibraries)) return NeutralSkip("ROOT_UNSAFE", "ShaderTarget");
             SafeCleanup.ValidateRoot(full);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { return NeutralSkip("ROOT_UNSAFE", "ShaderRoot"); }

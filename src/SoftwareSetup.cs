@@ -54,6 +54,7 @@ internal static class SoftwareSetup
     {
         var fresh = new List<(SetupPackage Pkg, string Id)>();
         var before = new Dictionary<string, IReadOnlyList<ArpRecord>>();
+        var afterOwn = new Dictionary<string, IReadOnlyList<ArpRecord>>();
         var rows = new List<SetupPlanRow>();
         for (var i = 0; i < selected.Count; i++)
         {
@@ -62,6 +63,9 @@ internal static class SoftwareSetup
             // The ARP snapshot is taken before this package's installs so that its new uninstall
             // entries can be found later by difference.
             var snapshot = onNewlyInstalled is null ? null : TryArpRecords(manager);
+            // It is also the state after the previous package, so later packages' entries are
+            // never given to an earlier one.
+            if (snapshot is not null && i > 0) afterOwn[selected[i - 1].Key] = snapshot;
             var state = SetupState.Installed;
             int? exitCode = null;
             foreach (var id in SetupCatalog.WingetIds(p))
@@ -79,15 +83,16 @@ internal static class SoftwareSetup
             rows.Add(new SetupPlanRow(p, state, exitCode));
         }
         if (onNewlyInstalled is null || fresh.Count == 0) return rows;
-        // A single ARP read after the whole batch serves every freshly installed id. If it cannot
+        // The ARP read after the whole batch is the state after the last package. If it cannot
         // be read, no callback runs.
         var after = TryArpRecords(manager);
         if (after is null) return rows;
+        afterOwn[selected[selected.Count - 1].Key] = after;
         foreach (var (p, id) in fresh)
         {
-            if (!before.TryGetValue(p.Key, out var snapshot)) continue;
+            if (!before.TryGetValue(p.Key, out var snapshot) || !afterOwn.TryGetValue(p.Key, out var own)) continue;
             var known = new HashSet<string>(snapshot.Select(a => a.SubKey), StringComparer.OrdinalIgnoreCase);
-            onNewlyInstalled(p, id, after.Where(a => !known.Contains(a.SubKey)).ToArray());
+            onNewlyInstalled(p, id, own.Where(a => !known.Contains(a.SubKey)).ToArray());
         }
         return rows;
     }

@@ -115,6 +115,10 @@ sealed class WindowsUpdateDrivers : IDriverSource
             results.Add(new DriverItemResult((string)u.Identity.UpdateID,
                 (string)u.Title, outcome));
         }
+        // A requested update that is no longer offered still gets its own result.
+        foreach (var u in updates)
+            if (!results.Any(r => string.Equals(r.UpdateId, u.UpdateId, StringComparison.OrdinalIgnoreCase)))
+                results.Add(new DriverItemResult(u.UpdateId, u.Title, "NO_LONGER_OFFERED"));
         return results;
     }
 

@@ -81,10 +81,10 @@ internal static class CompatibilityDetector {
 		token.ThrowIfCancellationRequested();
 		try{problems.AppendLine (ReadTelemetry());}catch(Exception error){problems.AppendLine ("Telemetry: "+error.GetType().Name);read.Add(ReadIssue.From ("Telemetry",error));}
 		var displays=ReadDisplays();
-		// Volumes, displays, memory and load are left out, so the fingerprint follows hardware and
-		// OS only. GPUs with an "Unknown" device are dropped, and the rest are deduplicated and
-		// sorted so adapter order does not change the hash.
-		var fingerprint=OptimizationPlan.Hash(JsonSerializer.Serialize(new{cpu,os,power,chassis,disks,gpus=gpus.Where(x=>x.Device!="Unknown").Select(g=>new{g.Vendor,g.Device,g.Driver}).Distinct().OrderBy(g=>g.Vendor).ThenBy(g=>g.Device).ToArray()}));
+		// Volumes, displays, memory, load and the power source are left out, so the fingerprint
+		// follows hardware and OS only. GPUs with an "Unknown" device are dropped, and the rest are
+		// deduplicated and sorted so adapter order does not change the hash.
+		var fingerprint=OptimizationPlan.Hash(JsonSerializer.Serialize(new{cpu,os,chassis,disks,gpus=gpus.Where(x=>x.Device!="Unknown").Select(g=>new{g.Vendor,g.Device,g.Driver}).Distinct().OrderBy(g=>g.Vendor).ThenBy(g=>g.Device).ToArray()}));
 		return new DeviceSnapshot (cpu,os,hasMemory?memory.Total/1024.0/1024/1024:0,hasMemory?memory.Available/1024.0/1024/1024:0,power,chassis,disks,volumes,displays,gpus,problems.ToString (),fingerprint,cpuUsage,plan,read);
 	}
 
@@ -109,7 +109,10 @@ internal static class CompatibilityDetector {
 		var startInfo=new ProcessStartInfo (Application.ExecutablePath){UseShellExecute=false,CreateNoWindow=true};
 		startInfo.ArgumentList.Add("--telemetry-read");startInfo.ArgumentList.Add(result);
 		using var process=Process.Start (startInfo)??throw new IOException ("Telemetry worker unavailable");
+		// The output file is read once and then removed, whatever the outcome.
+		try{
 		if(!process.WaitForExit (10_000)){process.Kill();throw new TimeoutException ("Telemetry worker timeout; no driver writes");}
 		if(process.ExitCode!=0||new FileInfo(result).Length>1_048_576)throw new IOException("Telemetry read unavailable");return File.ReadAllText (result);
+		}finally{try{File.Delete(result);}catch(Exception error) when (error is IOException or UnauthorizedAccessException){}}
 	}
 }

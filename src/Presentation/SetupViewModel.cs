@@ -355,8 +355,9 @@ internal sealed class SetupViewModel : Notify
                     Status = T.Get("SetupInstalling", p.Item2, p.Item3, T.Turkish ? p.Item1.NameTr : p.Item1.NameEn)), token,
                 (package, id, arp) =>
                 {
-                    // Only a package that was missing before this install may be recorded.
-                    if (beforeStates.GetValueOrDefault(package.Key) != SetupState.Missing) return;
+                    // Only a package that was missing before this install may be recorded, or one
+                    // whose earlier install in this session failed or was cancelled.
+                    if (beforeStates.GetValueOrDefault(package.Key) is not (SetupState.Missing or SetupState.Failed or SetupState.Skipped)) return;
                     // A ledger write failure is caught inside the callback so the rest of the
                     // batch keeps going. It only adds a note to the status afterwards.
                     try { ledger.Add(package.Key, id, arp); }
@@ -505,7 +506,12 @@ internal sealed class SetupViewModel : Notify
         cancellation = new CancellationTokenSource();
         Busy = true;
         try { await work(cancellation.Token); }
-        catch (OperationCanceledException) { Status = T["SetupCancelled"]; }
+        catch (OperationCanceledException)
+        {
+            // Cancelled driver work reports on DriverStatus, like its failures.
+            if (failureKey.StartsWith("Driver", StringComparison.Ordinal)) DriverStatus = T["SetupCancelled"];
+            else Status = T["SetupCancelled"];
+        }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or TimeoutException
             or System.ComponentModel.Win32Exception or System.Runtime.InteropServices.COMException
             or System.Text.Json.JsonException or UnauthorizedAccessException)

@@ -1145,7 +1145,7 @@ internal sealed class ShellViewModel : Notify
         var actions = Actions.Where(a => a.IsSelected && a.CanSelect && a.Action is not null).Select(a => a.Action!).ToArray();
         if (actions.Length == 0) return;
         if (!await Confirm(T["ApplyConfirm"], T.Get("ApplyConfirmBody", actions.Length),
-            string.Join("\n", Actions.Where(a => a.IsSelected).Select(a => a.Title + " · " + a.Current + " → " + a.Proposed)))) return;
+            string.Join("\n", Actions.Where(a => a.IsSelected && a.CanSelect && a.Action is not null).Select(a => a.Title + " · " + a.Current + " → " + a.Proposed)))) return;
         await Guard(async token =>
         {
             var snapshot = await Task.Run(() => CompatibilityDetector.Read(token), token);

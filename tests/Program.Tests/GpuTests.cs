@@ -86,6 +86,20 @@ public sealed class GpuTests
     }
 
     [Fact]
+    public void RecoveryOnlyConsentAllowsOnlyTheRollbackWrite()
+    {
+        var context = "NVIDIA_GLOBAL_POWER_LOGICAL_V3|" + string.Concat(Enumerable.Repeat(new string('A', 64) + "|", 5)) + "1:1";
+        GpuSettingState before = new("1", true, context), target = new("5", true, context);
+        var consent = new PhysicalGpuTestConsent(Environment.MachineName, "sid", true, true, GlobalPowerConsent: true) { RecoveryOnly = true };
+        var backend = new NvidiaGlobalPowerSettings(before, target, consent);
+        Assert.True(backend.WriteAuthorized);
+        // With risky features off, the forward write is refused before anything else runs.
+        var forward = Assert.Throws<UnauthorizedAccessException>(() => backend.CompareWrite(before, target));
+        Assert.Contains("rollback", forward.Message);
+        Assert.DoesNotContain("rollback", Record.Exception(() => backend.CompareWrite(target, before))!.Message);
+    }
+
+    [Fact]
     public void AmdPlansNeedACompleteConflictFreeSnapshot()
     {
         const string chill = "AMD_ADLX_V1|pnp=PCI\\VEN_1002&DEV_73BF|setting=Chill|chillRange=40:144|boost=0|antiLagLevel=0|other=0";

@@ -21,15 +21,15 @@ public sealed class SetupTests(WindowsState state)
         Assert.False(page.DriversAvailable);
     }
 
-    private sealed class FakeManager(Dictionary<string, int> exitCodes, HashSet<string> installedAfter) : IPackageManager
+    private sealed class FakeManager(Dictionary<string, int> exitCodes, HashSet<string> installedAfter, List<ArpRecord>? arp = null) : IPackageManager
     {
         internal readonly List<string> Calls = new();
         public bool Available => true;
         public IReadOnlySet<string> InstalledIds(CancellationToken token) => new ReadOnlyHashSet<string>(installedAfter, StringComparer.OrdinalIgnoreCase);
-        public Task<int> InstallAsync(string wingetId, CancellationToken token) { token.ThrowIfCancellationRequested(); Calls.Add(wingetId); return Task.FromResult(exitCodes[wingetId]); }
+        public Task<int> InstallAsync(string wingetId, CancellationToken token) { token.ThrowIfCancellationRequested(); Calls.Add(wingetId); arp?.Add(new(@"HKLM\" + wingetId, wingetId)); return Task.FromResult(exitCodes[wingetId]); }
         public Task<int> UninstallAsync(string wingetId, CancellationToken token) { Calls.Add(wingetId); return Task.FromResult(exitCodes[wingetId]); }
         public IReadOnlyList<(string SubKey, string Name)> ArpEntries() => throw new InvalidOperationException("unsupported");
-        public IReadOnlyList<ArpRecord> ArpRecords() => throw new InvalidOperationException("unsupported");
+        public IReadOnlyList<ArpRecord> ArpRecords() => arp?.ToArray() ?? throw new InvalidOperationException("unsupported");
         public bool UninstallStillRunning => false;
         public bool UninstallStateUnknown => false;
         public bool ResetUninstallLock() => false;
@@ -53,6 +53,11 @@ public sealed class SetupTests(WindowsState state)
         var rows = await SoftwareSetup.InstallAsync(manager, [Package("A", "a"), Package("B", "b"), Package("C", "c"), Package("D", "d"), Package("Vc", "Microsoft.VCRedist.2015+.x64")], quiet, CancellationToken.None);
         Assert.Equal(new[] { SetupState.InstalledNow, SetupState.Installed, SetupState.RestartRequired, SetupState.Failed, SetupState.Failed }, rows.Select(r => r.State).ToArray());
         Assert.Equal(1603, rows[4].ExitCode);
+        // Each package is given only the uninstall entries its own install created.
+        var entries = new Dictionary<string, string>();
+        await SoftwareSetup.InstallAsync(new FakeManager(codes, [], []), [Package("A", "a"), Package("C", "c"), Package("B", "b")], quiet, CancellationToken.None,
+            (p, id, arp) => entries[p.Key] = string.Join(",", arp.Select(r => r.Name)));
+        Assert.Equal(new Dictionary<string, string> { ["A"] = "a" }, entries);
 
         var ledger = new InstallLedger(() => Path.Combine(state.Folder, Guid.NewGuid().ToString("N") + ".json"));
         codes["e"] = WingetUninstall.UacDeclined;
@@ -60,6 +65,20 @@ public sealed class SetupTests(WindowsState state)
         var removed = await SoftwareSetup.UninstallAsync(removal, [Package("A", "a"), Package("E", "e"), Package("C", "c"), Package("D", "d")], ledger, quiet, CancellationToken.None);
         // Exit code 0 with the id still listed afterwards is a failed removal.
         Assert.Equal(new[] { SetupState.Removed, SetupState.PermissionDenied, SetupState.RestartRequired, SetupState.Failed }, removed.Select(r => r.State).ToArray());
+    }
+
+    [Fact]
+    public void InstalledProgramsMatchOnlyTheirOwnPackage()
+    {
+        SetupPackage Catalog(string key) => SetupCatalog.All.Single(p => p.Key == key);
+        var newer = ("Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.40.33810", "Microsoft Corporation");
+        Assert.False(SetupCatalog.SeenInArp(Catalog("VC2013"), [newer]));
+        Assert.True(SetupCatalog.SeenInArp(Catalog("VC2013"), [newer, ("Microsoft Visual C++ 2013 Redistributable (x64) - 12.0.40664", "Microsoft Corporation")]));
+        // Another program of the same vendor is not the package.
+        Assert.False(SetupCatalog.SeenInArp(Catalog("AcrobatReader"), [("Adobe Photoshop 2024", "Adobe Inc.")]));
+        Assert.False(SetupCatalog.SeenInArp(Catalog("IntelDsa"), [("Intel(R) Chipset Device Software", "Intel(R) Corporation")]));
+        Assert.True(SetupCatalog.SeenInArp(Catalog("AcrobatReader"), [("Adobe Acrobat (64-bit)", "Adobe")]));
+        Assert.True(SetupCatalog.SeenInArp(Catalog("Zoom"), [("Zoom Workplace (64-bit)", "Zoom Video Communications, Inc.")]));
     }
 
     [Fact]
