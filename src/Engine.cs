@@ -32,7 +32,7 @@ internal static class Engine
   foreach(Process process in Process.GetProcesses()) try{if(names.Contains(process.ProcessName))return true;}catch{}finally{process.Dispose();}
   return false;
  }
- internal static (bool Admin,int? Value) ReadGameMode()
+ internal static (bool Exists,int? Value) ReadGameMode()
  {
   using RegistryKey? key=Registry.CurrentUser.OpenSubKey(GameKey,false);
   // A missing key or value is reported as absent rather than as an error. A non-DWORD type throws,
@@ -79,18 +79,18 @@ internal static class Engine
   // Several streams with no selection throw, carrying each stream's valid and invalid counts so
   // the caller can choose one and call again.
   if(selectedGroup==null&&groups.Count>1)throw new CsvGroupChoiceException(groups.Select(x=>new CsvGroup(x.Key,x.Value.values.Count,x.Value.invalid)).ToArray());
-  string key2=selectedGroup??groups.Keys.Single();if(!groups.TryGetValue(key2,out var pair))throw new InvalidDataException("Seçilen akış CSV'de bulunamadı.");List<double> values=pair.values;int invalid2=pair.invalid;
+  string group=selectedGroup??groups.Keys.Single();if(!groups.TryGetValue(group,out var pair))throw new InvalidDataException("Seçilen akış CSV'de bulunamadı.");List<double> values=pair.values;int rejected=pair.invalid;
   // Allowed invalid rows are max(1, floor(total*0.05)). 100 valid plus 3 invalid gives
   // floor(5.15)=5 allowed. 19 rows give floor(0.95)=0, so the minimum of 1 still tolerates a
   // single bad row.
-  if(values.Count<10||invalid2>Math.Max(1,(int)Math.Floor((values.Count+invalid2)*.05)))throw new InvalidDataException($"Akış güvenilir değil: {values.Count} geçerli ve {invalid2} geçersiz kare. En az 10 geçerli kare ve en fazla %5 geçersiz satır (tek başlangıç satırı hariç) gerekir.");
+  if(values.Count<10||rejected>Math.Max(1,(int)Math.Floor((values.Count+rejected)*.05)))throw new InvalidDataException($"Akış güvenilir değil: {values.Count} geçerli ve {rejected} geçersiz kare. En az 10 geçerli kare ve en fazla %5 geçersiz satır (tek başlangıç satırı hariç) gerekir.");
   // low is at least 1 and is 1% of frames rounded up, so n=250 uses the 3 slowest. The standard
   // deviation divides by n, not n-1.
   values.Sort();int n=values.Count;int low=Math.Max(1,(int)Math.Ceiling(n*.01));double mean=values.Average(),sd=Math.Sqrt(values.Sum(x=>(x-mean)*(x-mean))/n);
   // Values are sorted ascending, so TakeLast(low) averages the slowest frames. Percentiles use
   // nearest rank: with n=200, p95 reads index ceil(190)-1=189. Duration is the sum in seconds, and
   // the last count is frames over 50 ms.
-  return new FrameStats(n,Math.Round(1000/mean,2),Math.Round(1000/values.TakeLast(low).Average(),2),Math.Round(values[(int)Math.Ceiling(n*.50)-1],3),Math.Round(values[(int)Math.Ceiling(n*.95)-1],3),Math.Round(values[(int)Math.Ceiling(n*.99)-1],3),Math.Round(values.Sum()/1000,2),Math.Round(sd,3),values.Count(x=>x>50),path,key2,invalid2);
+  return new FrameStats(n,Math.Round(1000/mean,2),Math.Round(1000/values.TakeLast(low).Average(),2),Math.Round(values[(int)Math.Ceiling(n*.50)-1],3),Math.Round(values[(int)Math.Ceiling(n*.95)-1],3),Math.Round(values[(int)Math.Ceiling(n*.99)-1],3),Math.Round(values.Sum()/1000,2),Math.Round(sd,3),values.Count(x=>x>50),path,group,rejected);
  }
  /// <summary>
  /// A quote opens a field only at its start. A doubled quote inside is a literal quote. Once a

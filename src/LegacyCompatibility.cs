@@ -233,13 +233,13 @@ internal static class LegacyLanguage
     {
         // Longest phrase first so a short rule such as "Okunamadı" does not
         // pre-empt a longer phrase that contains it.
-        foreach (var pair in Pairs.OrderByDescending(p => p.Item1.Length))
+        foreach (var pair in Pairs.OrderByDescending(p => p.Turkish.Length))
         {
             // Each step works on the text left by longer phrases, English output included. For
             // example, "Game Mode: Okunamadı" (20 chars) is replaced before "Okunamadı" (9 chars),
             // giving "Game Mode: unavailable" rather than "Game Mode: Unreadable". Equal lengths
             // keep table order because OrderByDescending is stable.
-            text = text.Replace(pair.Item1, pair.Item2, StringComparison.Ordinal);
+            text = text.Replace(pair.Turkish, pair.English, StringComparison.Ordinal);
         }
         return text;
     }

@@ -11,8 +11,8 @@ internal sealed class NvapiDrsSession : IDrsSession
     private readonly Drs drs = new();
     public DrsProfile? FindProfile(string executable)
         => drs.FindProfile(executable) is var identity && identity.HasValue
-            ? new(identity.Value.Item1, identity.Value.Item2, identity.Value.Item3) : null;
-    public DrsValue GetSetting(uint id) { var v = drs.GetSetting(id); return new(v.Item1, v.Item2); }
+            ? new(identity.Value.Metadata, identity.Value.GpuMask, identity.Value.ApplicationCount) : null;
+    public DrsValue GetSetting(uint id) { var v = drs.GetSetting(id); return new(v.Defined, v.Value); }
     public uint[] AvailableValues(uint id) => drs.Values(id);
     public void SetSetting(uint id, uint value) => drs.Set(id, value);
     public void DeleteSetting(uint id) => drs.Delete(id);

@@ -131,9 +131,9 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
     }
     internal static object RecoverSavedTest(string runId, bool hostLockHeld = false) {
         PackageSafety.RequireUnpackaged(); CleanupExecutionContext.RequireSupported();
-        // When the caller already holds host.lock, lock0 is null; using on null is allowed.
+        // When the caller already holds host.lock, hostLock is null; using on null is allowed.
         // Otherwise FileShare.None excludes other runs for the whole recovery.
-        using var lock0 = hostLockHeld ? null : new FileStream(Path.Combine(PhysicalGpuValidation.Root, "host.lock"),
+        using var hostLock = hostLockHeld ? null : new FileStream(Path.Combine(PhysicalGpuValidation.Root, "host.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         string folder = PhysicalGpuValidation.RunFolder(runId);
         PhysicalRequest request = PhysicalGpuValidation.Load<PhysicalRequest>(Path.Combine(folder, "request.json"));

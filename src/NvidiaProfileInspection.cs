@@ -248,7 +248,7 @@ internal static class NvidiaProfileInspection
                 nint probe = Prepare(1);
                 // Probe one index past the end. Only status -7 counts as confirmation; any other
                 // result leaves the inventory unconfirmed.
-                try { uint inOut2 = 1; terminated = enumerate(session, profile, (uint)expected, ref inOut2, probe) == -7; }
+                try { uint inProbe = 1; terminated = enumerate(session, profile, (uint)expected, ref inProbe, probe) == -7; }
                 finally { Marshal.FreeHGlobal(probe); }
             }
             return EvaluateInventory(expected, bulkRecords, paged, terminated);

@@ -29,8 +29,8 @@ internal static class OptimizationPlan
     /// Offered only in Gaming mode, with admin rights, when the value reads exactly 0 and no
     /// earlier backup file exists, so an existing backup is left untouched.
     /// </summary>
-    internal static bool OfferGameMode(OptimizationMode mode, (bool Admin, int? Value) game, bool backupExists) => mode == OptimizationMode.Gaming && game is { Admin: true, Value: 0 } && !backupExists;
-    internal static List<PlanAction> Build(OptimizationMode mode, IReadOnlyList<StartupEntry> candidates, (bool Admin, int? Value) game, string? temp, IReadOnlyList<CleanItem> clean, List<string> notes)
+    internal static bool OfferGameMode(OptimizationMode mode, (bool Exists, int? Value) game, bool backupExists) => mode == OptimizationMode.Gaming && game is { Exists: true, Value: 0 } && !backupExists;
+    internal static List<PlanAction> Build(OptimizationMode mode, IReadOnlyList<StartupEntry> candidates, (bool Exists, int? Value) game, string? temp, IReadOnlyList<CleanItem> clean, List<string> notes)
     {
         var plan = new List<PlanAction>();
         foreach (var candidate in candidates)
@@ -48,7 +48,7 @@ internal static class OptimizationPlan
         if (OfferGameMode(mode, game, File.Exists(Engine.BackupFile)))
             plan.Add(new("WindowsGameMode", "Windows Game Mode: 0 → 1 (isteğe bağlı)", "Windows Game Mode: 0 → 1 (optional)", "Oyun açık olmasa da adaydır; üretim anahtarında bağımsız geri alma testi yok, varsayılan kapalı.", "Available before a game is running; independent production-key rollback untested, default off.", false, "GameMode", "", JsonSerializer.Serialize(game.Value), "1", () => JsonSerializer.Serialize(Engine.ReadGameMode().Value),
                 () => { string result = Engine.Apply(); if (!result.StartsWith("Uygulandı", StringComparison.Ordinal)) throw new PlanSkippedException(result); },
-                () => { Engine.Restore(); var now = Engine.ReadGameMode(); return now.Admin == game.Admin && now.Value == game.Value; }));
+                () => { Engine.Restore(); var now = Engine.ReadGameMode(); return now.Exists == game.Exists && now.Value == game.Value; }));
         // Candidates are built one at a time. If one throws, for example because FileState rejects
         // the file, only that candidate is dropped, and the note records just the exception type.
         if (temp is not null)

@@ -153,7 +153,7 @@ internal static class PhysicalGpuValidation
                 if(temporary<1)throw new NotSupportedException("No conservative temporary cap / Ölçülü geçici sınır bulunamadı");
                 var desired=current with{Value=temporary.ToString(System.Globalization.CultureInfo.InvariantCulture),Defined=true};
                 probe.ValidateDesired(current,desired);
-                plans.Add(new(vendor,Path.GetFullPath(game),"FrameCap",devices[0].Item1+(all==null?"":" / "+string.Join(" + ",profiles.Applications.Select(a=>a.NameHint))),devices[0].Item2,current,desired));
+                plans.Add(new(vendor,Path.GetFullPath(game),"FrameCap",devices[0].Caption+(all==null?"":" / "+string.Join(" + ",profiles.Applications.Select(a=>a.NameHint))),devices[0].Driver,current,desired));
             }else if(vendor=="AMD")
             {
                 var devices=GpuAdapters.Devices("VEN_1002");
@@ -172,7 +172,7 @@ internal static class PhysicalGpuValidation
                         {setting="AntiLag";probe=antiProbe;current=anti;desired=anti with{Value="0"};}
                         else{setting="Chill";probe=new AmdDeviceSettings(card.Pnp,setting,null);current=probe.ReadFresh();if(!current.Supported||current.Value!="0"||!current.Context.EndsWith("|other=0",StringComparison.Ordinal))throw new NotSupportedException("No conflict-free conservative change / Çakışmasız ölçülü değişiklik yok");desired=current with{Value="1"};}
                         probe.ValidateDesired(current,desired);
-                        var name=card.Name+" / "+card.Type;var driver=string.Join("; ",devices.Select(d=>d.Item2));
+                        var name=card.Name+" / "+card.Type;var driver=string.Join("; ",devices.Select(d=>d.Driver));
                         plans.Add(new(vendor,card.Pnp,setting,name,driver,current,desired));
                     }catch(Exception exception){notes.Add(card.Name+": "+exception.Message);}
                 }

@@ -294,11 +294,11 @@ internal static class SafeCleanup
         var a = new RawSecurityDescriptor(left, 0);
         var b = new RawSecurityDescriptor(right, 0);
         if (a.Owner == null || b.Owner == null || !a.Owner.Equals(b.Owner) || (a.ControlFlags & ControlFlags.DiscretionaryAclProtected) != (b.ControlFlags & ControlFlags.DiscretionaryAclProtected) || a.DiscretionaryAcl == null || b.DiscretionaryAcl == null) return false;
-        var left1 = new byte[a.DiscretionaryAcl.BinaryLength];
-        var right1 = new byte[b.DiscretionaryAcl.BinaryLength];
-        a.DiscretionaryAcl.GetBinaryForm(left1, 0);
-        b.DiscretionaryAcl.GetBinaryForm(right1, 0);
-        return left1.SequenceEqual(right1);
+        var leftAcl = new byte[a.DiscretionaryAcl.BinaryLength];
+        var rightAcl = new byte[b.DiscretionaryAcl.BinaryLength];
+        a.DiscretionaryAcl.GetBinaryForm(leftAcl, 0);
+        b.DiscretionaryAcl.GetBinaryForm(rightAcl, 0);
+        return leftAcl.SequenceEqual(rightAcl);
     }
 
     /// <summary>

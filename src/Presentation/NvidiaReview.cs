@@ -62,7 +62,7 @@ internal static class NvidiaReview
             return Array.Empty<NvidiaReviewDecision>();
         return NvidiaSettingsCatalog.Settings.Select(setting =>
         {
-            uint id = setting.Item1;
+            uint id = setting.Id;
             GpuFeature[] matches = selected.Where(x => x.Nvidia?.Id == id).ToArray();
             // Zero or duplicate matches for an id count as unreadable.
             GpuFeature result = matches.Length == 1 ? matches[0] : null;

@@ -315,7 +315,7 @@ internal static class OptimizationExecutor
             else if (proof.Kind == "GameMode")
             {
                 Engine.Restore();
-                after = JsonSerializer.Serialize(Engine.ReadGameMode().Item2) == proof.Before;
+                after = JsonSerializer.Serialize(Engine.ReadGameMode().Value) == proof.Before;
             }
             else if (proof.Kind == "Cleanup")
             {

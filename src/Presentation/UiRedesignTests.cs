@@ -359,9 +359,9 @@ internal static class UiRedesignTests
         vm.SetTestLanguage(true);
         // Arguments are rendered at Render time with the current catalog, so an event created
         // under Turkish must read in English after the switch.
-        var evN = new UiEvent("PhysicalOutcome", new object[] { "RESTORED", true, false });
-        vm.SetTestLanguage(false); t("14_STRUCTURED_EVENT_RELABELS", evN.Render(vm.T).Contains("Yes") && !evN.Render(vm.T).Contains("Evet"));
-        vm.SetTestLanguage(true); t("15_STRUCTURED_EVENT_TR", evN.Render(vm.T).Contains("Evet"));
+        var outcomeEvent = new UiEvent("PhysicalOutcome", new object[] { "RESTORED", true, false });
+        vm.SetTestLanguage(false); t("14_STRUCTURED_EVENT_RELABELS", outcomeEvent.Render(vm.T).Contains("Yes") && !outcomeEvent.Render(vm.T).Contains("Evet"));
+        vm.SetTestLanguage(true); t("15_STRUCTURED_EVENT_TR", outcomeEvent.Render(vm.T).Contains("Evet"));
         // Backup categories must never be deletable.
         t("16_BACKUP_DELETE_DISABLED", vm.Categories.Where(c => c.Key == "Backups").All(c => !c.CanDelete));
         // Single finds the expander even while it is hidden, which is what lets the hidden state
