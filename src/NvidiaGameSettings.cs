@@ -5,7 +5,7 @@ namespace PCOptimizer
     internal sealed class NvidiaGameSettings(string executable,uint settingId,PhysicalGpuTestConsent? permit=null,NvidiaAliasScope? aliasScope=null) : IGpuSettingBackend
     {
         private string game=executable; private uint id=settingId; private PhysicalGpuTestConsent? consent=permit; private NvidiaAliasScope? scope=aliasScope;
-        private static void Allowed(uint id,NvidiaAliasScope? scope){ if(scope!=null&&id!=277041154u) throw new NotSupportedException("Alias physical validation is frame-cap only"); if(id!=274197361u&&id!=277041154u) throw new NotSupportedException("Only power-policy and explicit frame-limit DWORDs are implemented; no latency/VSync guessing."); }
+        private static void Allowed(uint id,NvidiaAliasScope? scope){ if(scope!=null&&id!=NvidiaPerGame.FrameLimitId) throw new NotSupportedException("Alias physical validation is frame-cap only"); if(id!=NvidiaPerGame.PowerId&&id!=NvidiaPerGame.FrameLimitId) throw new NotSupportedException("Only power-policy and explicit frame-limit DWORDs are implemented; no latency/VSync guessing."); }
         internal const int StatusSettingNotFound=-160; internal const int StatusExecutableNotFound=-166;
         internal static bool SettingPresent(int code){ if(code==0)return true; if(code==StatusSettingNotFound)return false; throw new IOException("NVAPI status "+code);}
         internal static bool ProfileFound(int code){ if(code==0)return true; if(code==StatusExecutableNotFound)return false; throw new IOException("NVAPI status "+code);}
@@ -14,7 +14,7 @@ namespace PCOptimizer
         /// treated as range ends rather than a full list. For example, a list of {0,1023} accepts
         /// 144 but rejects 1024. Other ids need an exact match in the list.
         /// </summary>
-        internal static bool AdvertisedValue(uint id,uint[] values,uint value) => values.Contains(value) || (id==277041154u && values.Contains(0u) && values.Contains(1023u) && value<=1023u);
+        internal static bool AdvertisedValue(uint id,uint[] values,uint value) => values.Contains(value) || (id==NvidiaPerGame.FrameLimitId && values.Contains(0u) && values.Contains(1023u) && value<=1023u);
         /// <summary>
         /// The checks run in order: the GeForce bit (bit 0) is missing, then more than one
         /// application, then any count other than one. Null means only this game uses the profile.
@@ -29,7 +29,7 @@ namespace PCOptimizer
         /// or less before the driver's list is consulted. An existing override must also parse and
         /// be listed, so it can be put back later.
         /// </summary>
-        public void ValidateDesired(GpuSettingState current,GpuSettingState desired){ Allowed(id,scope); if(!current.Supported||!desired.Supported||current.Context!=desired.Context) throw new NotSupportedException("Profile/driver/game identity changed"); if(!uint.TryParse(desired.Value,NumberStyles.None,CultureInfo.InvariantCulture,out var value)) throw new ArgumentException("DWORD required"); if(id==274197361u&&value>1u&&value!=5u) throw new NotSupportedException("Only PREFERRED_PSTATE 0 (adaptive), 1 (prefer maximum performance) and 5 (optimal power, driver default) are allowed"); if(id==277041154u&&value>360u) throw new NotSupportedException("Frame cap out of allowed range"); using var drs=new Drs(); var advertised=drs.Values(id); if(!AdvertisedValue(id,advertised,value)) throw new NotSupportedException("Value not enumerated by this driver"); if(current.Defined) { if(!uint.TryParse(current.Value,NumberStyles.None,CultureInfo.InvariantCulture,out var originalValue)||!AdvertisedValue(id,advertised,originalValue)) throw new NotSupportedException("Original NVIDIA override cannot be safely restored"); } }
+        public void ValidateDesired(GpuSettingState current,GpuSettingState desired){ Allowed(id,scope); if(!current.Supported||!desired.Supported||current.Context!=desired.Context) throw new NotSupportedException("Profile/driver/game identity changed"); if(!uint.TryParse(desired.Value,NumberStyles.None,CultureInfo.InvariantCulture,out var value)) throw new ArgumentException("DWORD required"); if(id==NvidiaPerGame.PowerId&&value>NvidiaPerGame.PowerPreferMax&&value!=NvidiaPerGame.PowerOptimal) throw new NotSupportedException("Only PREFERRED_PSTATE 0 (adaptive), 1 (prefer maximum performance) and 5 (optimal power, driver default) are allowed"); if(id==NvidiaPerGame.FrameLimitId&&value>360u) throw new NotSupportedException("Frame cap out of allowed range"); using var drs=new Drs(); var advertised=drs.Values(id); if(!AdvertisedValue(id,advertised,value)) throw new NotSupportedException("Value not enumerated by this driver"); if(current.Defined) { if(!uint.TryParse(current.Value,NumberStyles.None,CultureInfo.InvariantCulture,out var originalValue)||!AdvertisedValue(id,advertised,originalValue)) throw new NotSupportedException("Original NVIDIA override cannot be safely restored"); } }
         /// <summary>
         /// Order matters here. Consent comes first. A fresh read must equal expected, so anything
         /// changed elsewhere since the last read stops the write instead of being overwritten. An

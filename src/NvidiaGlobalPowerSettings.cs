@@ -439,7 +439,7 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
                     driverVersion + "|" + driverBranch);
                 // -160 is treated as an absent value only when allowMissing is set. The state then
                 // becomes "none" and not defined.
-                int result = Bind<Get>(0x73BF8338)(session, profile, 0x1057EB71, value); bool absent = allowMissing && result == -160; if (!absent) Check(result);
+                int result = Bind<Get>(0x73BF8338)(session, profile, NvidiaSettingsCatalog.Power, value); bool absent = allowMissing && result == NvidiaGameSettings.StatusSettingNotFound; if (!absent) Check(result);
                 int settingFlags = Marshal.ReadInt32(value, 4108), location = Marshal.ReadInt32(value, 4112);
                 if (!absent && (Marshal.ReadInt32(value, 4104) != 0 || settingFlags is < 0 or > 3 || (uint)location > 1))
                     throw new NotSupportedException("Global power type/origin unavailable");
@@ -467,13 +467,13 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
                 }
                 // otherSettings leaves out this setting's id, so it stays the same across a 1/5
                 // change. allSettings includes it and differs between the two values.
-                string otherSettings = Hash(string.Join('|', inventory.Where(pair => pair.Key != 0x1057EB71)
+                string otherSettings = Hash(string.Join('|', inventory.Where(pair => pair.Key != NvidiaSettingsCatalog.Power)
                     .Select(pair => pair.Key.ToString("X8", CultureInfo.InvariantCulture) + ":" + pair.Value)));
                 string allSettings = Hash(string.Join('|', inventory.Select(pair => pair.Key.ToString("X8", CultureInfo.InvariantCulture) + ":" + pair.Value)));
                 // 100 is the capacity passed in. The call updates it to the number of values it
                 // returns.
                 uint values = 100;
-                Check(Bind<Available>(0x2EC39F90)(0x1057EB71, ref values, availableValues));
+                Check(Bind<Available>(0x2EC39F90)(NvidiaSettingsCatalog.Power, ref values, availableValues));
                 uint[] advertised = NvidiaSettingsCatalog.ParseValues(availableValues, values);
                 string context = "NVIDIA_GLOBAL_POWER_V1|" + profileIdentity + "|" + otherSettings;
                 // Every Read exports the whole database and stores an encrypted copy named by its
@@ -614,7 +614,7 @@ internal sealed class NvidiaGlobalPowerSettings : IGpuSettingBackend {
         /// <summary>
         /// Deleting removes the explicit value so the setting reads as inherited.
         /// </summary>
-        internal void Delete() => Check(Bind<DeleteValue>(0xE4A26362)(session, profile, 0x1057EB71));
+        internal void Delete() => Check(Bind<DeleteValue>(0xE4A26362)(session, profile, NvidiaSettingsCatalog.Power));
         internal void Save() => Check(Bind<Session>(0xFCBC7E14)(session));
         public void Dispose() {
             // The nested finally blocks make sure the library is released even if closing the

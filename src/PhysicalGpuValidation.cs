@@ -82,7 +82,7 @@ internal static class PhysicalGpuValidation
     internal static IGpuSettingBackend Backend(PhysicalGpuPlan plan,PhysicalGpuTestConsent? consent=null)
         => plan.Vendor=="NVIDIA"&&plan.Setting=="GlobalPower"&&plan.Target=="NVAPI_CURRENT_GLOBAL_POWER"?new NvidiaGlobalPowerSettings(plan.Before,plan.Desired,consent)
             : plan.Vendor=="NVIDIA"&&plan.Setting=="FrameCap"
-                ? new NvidiaGameSettings(plan.Target,277041154u,consent,NvidiaAliasScope.FromContext(plan.Before.Context))
+                ? new NvidiaGameSettings(plan.Target,NvidiaPerGame.FrameLimitId,consent,NvidiaAliasScope.FromContext(plan.Before.Context))
             : plan.Vendor=="AMD"&&plan.Setting is "AntiLag" or "Chill" ? (IGpuSettingBackend)new AmdDeviceSettings(plan.Target,plan.Setting,consent)
             : throw new NotSupportedException("Validation target unsupported");
     internal static bool EligibleHost(out string reason)
@@ -143,7 +143,7 @@ internal static class PhysicalGpuValidation
                 var all=profiles.ApplicationCount>1
                     ?NvidiaAliasScope.Create(game,profiles) : null;
                 if(all!=null)notes.Add(Words.T("Kontrollü test tüm doğrulanmış profil kayıtlarını kapsar: ","Controlled test covers all verified profile entries: ")+string.Join(" + ",profiles.Applications.Select(a=>a.NameHint)));
-                var probe=new NvidiaGameSettings(game,277041154u,null,all);
+                var probe=new NvidiaGameSettings(game,NvidiaPerGame.FrameLimitId,null,all);
                 var current=probe.ReadFresh();
                 if(!current.Supported||!uint.TryParse(current.Value,out uint cap))throw new NotSupportedException("Frame cap unavailable / FPS sınırı okunamıyor");
                 // Example: a current cap of 144 gives 59, 30 gives 29, 60 gives 59, and 0 gives

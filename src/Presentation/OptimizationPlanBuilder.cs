@@ -101,10 +101,10 @@ internal static class OptimizationPlanBuilder
                         Collect(() =>
                         {
                             // A game without a profile gets a row but no action.
-                            if (NvidiaPerGame.Probe(game.Path, 274197361u, NvidiaPerGame.Native).Status == NvidiaGameStatus.NoProfile)
+                            if (NvidiaPerGame.Probe(game.Path, NvidiaPerGame.PowerId, NvidiaPerGame.Native).Status == NvidiaGameStatus.NoProfile)
                             { nvidiaRows.Add(new NvidiaGameRow(game.Name, "NvGameNoProfile")); return null; }
                             return GamingSettings.NvidiaGame(mode, game.Path, game.Name,
-                                274197361u, 1u,
+                                NvidiaPerGame.PowerId, NvidiaPerGame.PowerPreferMax,
                                 NvidiaPerGame.Native);
                         });
                 Collect(() => GamingSettings.GameMode(mode, new NativeGameModeStore(false)));

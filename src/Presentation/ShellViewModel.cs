@@ -1122,7 +1122,7 @@ internal sealed class ShellViewModel : Notify
         if (Plan.GameMode is { GameMode: true, Afterburner: 1 }) Actions.Add(new ActionRow(T, null, "GameModeEnabled", "Windows Game Mode", RefreshAll));
         // The review entry with the setting ID compared here is skipped when the plan already
         // holds a maximum-power action, so the setting is not listed twice.
-        foreach (var nvidia in NvidiaReview.Build(SelectedMode, Snapshot!.PowerCode, Snapshot.Gpus).Where(n => n.SettingId != 274197361u || !Plan.Actions.Any(a => a.Kind == "NvidiaMaximumPower")))
+        foreach (var nvidia in NvidiaReview.Build(SelectedMode, Snapshot!.PowerCode, Snapshot.Gpus).Where(n => n.SettingId != NvidiaSettingsCatalog.Power || !Plan.Actions.Any(a => a.Kind == "NvidiaMaximumPower")))
             Actions.Add(new ActionRow(T, null, "NvidiaDecision", null, RefreshAll, false, null, nvidia));
         Actions.Add(new ActionRow(T, null, "NoGpuTuning", "AMD / Intel", RefreshAll));
         if (Plan.WorkloadRunning) Actions.Add(new ActionRow(T, null, "InstallRunning", T["Cleanup"], RefreshAll));
