@@ -56,8 +56,7 @@ internal record NvidiaProfileScope(uint GpuMask, bool Predefined, int Applicatio
 
     internal string Describe()
     {
-        var built = DescribeCore() + DuplicateToleranceNote;
-        return built;
+        return DescribeCore() + DuplicateToleranceNote;
     }
 
     private string DescribeCore()

@@ -440,7 +440,7 @@ internal sealed class ReversibleCleanup
                     // The added flag follows whether the saved DACL was marked protected. This
                     // makes the restored file inherit, or not inherit, exactly as captured.
                     uint secured = 4 | ((raw.ControlFlags & ControlFlags.DiscretionaryAclProtected) != 0
-                        ? unchecked((uint)0x80000000) : 0x20000000);
+                        ? 0x80000000 : 0x20000000);
                     RestoreSecurity(same, secured, descriptor);
                     if (!SafeCleanup.SameFileSecurity(SafeCleanup.CaptureSecurity(same), descriptor))
                         throw new CleanupBlockedException(new("RESTORE_ACL_MISMATCH", "RestoreAclReadback"), id);
@@ -474,7 +474,7 @@ internal sealed class ReversibleCleanup
             if (handle.IsInvalid || !SafeCleanup.GetFileInformationByHandle(handle, out var info) || info.Links != 1 ||
                 (info.Attributes & 0x417) != 0 || !string.Equals(Final(handle), r.Source, StringComparison.OrdinalIgnoreCase) ||
                 (long)((ulong)info.SizeHigh << 32 | info.SizeLow) != r.Bytes ||
-                DateTime.FromFileTimeUtc(((long)info.WriteHigh << 32) + (long)info.WriteLow).Ticks != r.Modified)
+                DateTime.FromFileTimeUtc(((long)info.WriteHigh << 32) + info.WriteLow).Ticks != r.Modified)
                 return false;
             using var file = new FileStream(handle, FileAccess.Read);
             return Convert.ToHexString(SHA256.HashData(file)) == r.Hash &&

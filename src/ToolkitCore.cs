@@ -281,8 +281,7 @@ internal static class PhysicalGpuProcess
                 throw new System.IO.IOException("Probe unavailable");
             if (!await WaitBounded(process, TimeSpan.FromSeconds(30)) || process.ExitCode != 0)
                 throw new System.IO.IOException("Readonly GPU probe failed or timed out");
-            var probe = PhysicalGpuValidation.Load<PhysicalProbe>(output);
-            return probe;
+            return PhysicalGpuValidation.Load<PhysicalProbe>(output);
         }
         finally
         {

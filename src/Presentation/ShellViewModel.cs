@@ -1430,11 +1430,11 @@ internal sealed class ShellViewModel : Notify
                 try { frames = await Task.Run(() => Engine.ParseCsv(dialog.FileName), token); }
                 catch (CsvGroupChoiceException choice)
                 {
-                    var choosen = SelectCsvGroup is not null ? await SelectCsvGroup(choice.Groups) : null;
+                    var chosen = SelectCsvGroup is not null ? await SelectCsvGroup(choice.Groups) : null;
                     // Without a picker, or when the user cancels, nothing is recorded and the
                     // import ends as Cancelled.
-                    if (choosen is null) { SetActivity("Cancelled"); return; }
-                    frames = await Task.Run(() => Engine.ParseCsv(dialog.FileName, choosen), token);
+                    if (chosen is null) { SetActivity("Cancelled"); return; }
+                    frames = await Task.Run(() => Engine.ParseCsv(dialog.FileName, chosen), token);
                 }
             }
             // A run is only accepted from a complete, sufficiently long CSV;

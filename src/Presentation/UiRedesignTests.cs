@@ -420,8 +420,8 @@ internal static class UiRedesignTests
             var powerButton = graphicsButtons.Single(b => AutomationProperties.GetAutomationId(b) == "OpenWindowsPower");
             var graphicsButton = graphicsButtons.Single(b => AutomationProperties.GetAutomationId(b) == "OpenWindowsGraphics");
             t("SETTINGS_SHORTCUTS_GAMING_" + tr, powerButton.IsVisible && powerButton.IsEnabled
-                && ReferenceEquals(((System.Windows.Controls.Primitives.ButtonBase)powerButton).Command, vm.OpenWindowsPowerCommand) && graphicsButton.IsVisible
-                && graphicsButton.IsEnabled && ReferenceEquals(((System.Windows.Controls.Primitives.ButtonBase)graphicsButton).Command, vm.OpenWindowsGraphicsCommand)
+                && ReferenceEquals(powerButton.Command, vm.OpenWindowsPowerCommand) && graphicsButton.IsVisible
+                && graphicsButton.IsEnabled && ReferenceEquals(graphicsButton.Command, vm.OpenWindowsGraphicsCommand)
                 && Equals(powerButton.Content, vm.T["OpenWindowsPower"]) && Equals(graphicsButton.Content, vm.T["OpenWindowsGraphics"]));
             vm.ChooseProfileCommand.Execute("General"); vm.Go("Review"); await Settle(window);
             OpenDetails(window); await Settle(window);
@@ -480,7 +480,7 @@ internal static class UiRedesignTests
             t("UNIFIED_NVIDIA_ROWS_LOCKED_" + tr, unified.Length == (hasNvidia ? 7 - vm.Actions.Count(a => a.Action?.Kind == "NvidiaMaximumPower") : 0) && unified.All(x => !x.CanSelect && !x.IsSelected));
             File.WriteAllText(Path.Combine(folder, "actual-" + (tr ? "TR" : "EN") + "-Nvidia-ReadOnly.json"), JsonSerializer.Serialize(nv, new JsonSerializerOptions { WriteIndented = true }));
             OpenDetails(window); await Settle(window);
-            var readinessButton = window.Descendants().OfType<Button>().Single(b => ReferenceEquals(((System.Windows.Controls.Primitives.ButtonBase)b).Command, vm.SaveReadinessReportCommand));
+            var readinessButton = window.Descendants().OfType<Button>().Single(b => ReferenceEquals(b.Command, vm.SaveReadinessReportCommand));
             t("READINESS_REPORT_CONTROL_" + tr, readinessButton.IsVisible && readinessButton.IsEnabled && Equals(readinessButton.Content, vm.T["SaveReadinessReport"]));
             Capture(window, Path.Combine(folder, "actual-" + (tr ? "TR" : "EN") + "-GenericGaming-Review.png"));
             // The overview is masked before it is written to disk.
