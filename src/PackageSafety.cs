@@ -116,7 +116,7 @@ internal static class PendingRecovery {
         if(!File.Exists(path))return "Güç planı: hazırlık yedeği yok.";
         var backup=JsonSerializer.Deserialize<PowerPlan.PowerBackup>(File.ReadAllText(path))??throw new InvalidDataException("Güç planı yedeği boş.");
         // Only backups for this one fixed applied plan with a non-empty previous plan qualify.
-        if(backup.Machine!=machine || backup.Sid!=sid || backup.Previous==Guid.Empty || backup.Applied!=new Guid("381b4222-f694-41f0-9685-ff5bb260df2e"))
+        if(backup.Machine!=machine || backup.Sid!=sid || backup.Previous==Guid.Empty || backup.Applied!=AcceptedPowerPlan.Target)
             return "Güç planı: yedek veya kimlik doğrulanamadı; korundu.";
         if(backup.State=="Prepared")
             return read()==backup.Previous ? "Güç planı: "+Archive(path,archive) :

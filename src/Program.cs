@@ -235,12 +235,12 @@ internal static class Program
         // A pattern `or` binds tighter than `&&`, so this reads as "(acceptance-test or
         // acceptance-en) and not accepted". Exit code 14 means the agreement has not been
         // accepted.
-        if (args.Length > 0 && args[0] is "--acceptance-test" or "--acceptance-en" && !UserAgreement.IsAccepted()) return 14;
+        if (args.Length > 0 && args[0] is "--acceptance-test" or "--acceptance-en" && !UserAgreement.IsAccepted()) return UserAgreement.ExitRequired;
         if (args.Length > 0 && RiskyFeatures.IsRiskyCommand(args[0])) {
             // The disabled check runs before the agreement check, so a disabled risky command
             // returns 15 even when the agreement is also missing.
-            if (!RiskyFeatures.Enabled) return 15;
-            if (!UserAgreement.IsAccepted()) return 14;
+            if (!RiskyFeatures.Enabled) return RiskyFeatures.ExitDisabled;
+            if (!UserAgreement.IsAccepted()) return UserAgreement.ExitRequired;
         }
         return null;
     }
